@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+
+namespace selvanex.App.Memos;
+
+/// <summary>A group that still needs its canonical name.</summary>
+public sealed record AiNamingItem(int Id, string CurrentName, GroupNamingFields Fields, bool NameIsNoise);
+
+/// <summary>
+/// Ids lists every item in the order sent, so a parsed reply can be checked against exactly the
+/// groups that were asked about.
+/// </summary>
+public sealed record AiNamingRequest(string Model, string BodyJson, IReadOnlyList<int> Ids);
+
+public sealed record AiNamingParseResult(IReadOnlyDictionary<int, string> Names, IReadOnlyList<string> Warnings);

@@ -1,0 +1,11 @@
+namespace selvanex.App.Memos;
+
+/// <summary>
+/// No member means neither text nor images; TextOnly is the zero value.
+/// </summary>
+public enum ArchiveContentKind
+{
+    TextOnly,
+    ImagesOnly,
+    TextAndImages
+}

@@ -1,0 +1,23 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace selvanex.App.Memos;
+
+/// <summary>
+/// <c>project_dictionary.json</c> 里除 <c>entries</c> 以外的扩展段。
+/// 字段全部可选，缺失时保持为空集合。
+/// </summary>
+public sealed record ProjectDictionaryExtras
+{
+    /// <summary>
+    /// Missing sections keep their empty initialisers, so readers never see null here.
+    /// </summary>
+    [JsonPropertyName("chips")]
+    public List<string> Chips { get; init; } = new();
+
+    [JsonPropertyName("solutions")]
+    public Dictionary<string, List<string>> Solutions { get; init; } = new();
+
+    [JsonPropertyName("forms")]
+    public Dictionary<string, List<string>> Forms { get; init; } = new();
+}
