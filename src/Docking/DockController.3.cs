@@ -8,14 +8,10 @@ using System.Windows.Controls;
 using Microsoft.Data.Sqlite;
 using Rectangle = System.Drawing.Rectangle;
 using WinFormsScreen = System.Windows.Forms.Screen;
-using selvanex.App.Adapters;
 using selvanex.App.Association;
-using selvanex.App.Images;
 using selvanex.App.Infrastructure;
 using selvanex.App.Memos;
-using selvanex.App.Ocr;
 using selvanex.App.Sessions;
-using selvanex.App.Settings;
 using selvanex.App.Windows;
 
 namespace selvanex.App.Docking;

@@ -1,16 +1,5 @@
 namespace selvanex.App.Docking;
 
-public enum ForegroundState
-{
-    TargetActive,
-    OwnWindowActive,
-    AuxiliaryActive,
-    GracePeriod,
-    Background,
-    TargetMinimized,
-    TargetClosed
-}
-
 public sealed record ForegroundDecision(bool ShouldShow, ForegroundState State);
 
 /// <summary>

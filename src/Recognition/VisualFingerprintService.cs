@@ -1,3 +1,4 @@
+using System.Drawing;
 using selvanex.App.Sessions;
 
 namespace selvanex.App.Recognition;

@@ -5,13 +5,9 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media.Animation;
 using selvanex.App.Memos;
-using selvanex.App.Settings;
-using selvanex.App.Services;
-using Ocr = RapidOcrNet;
 using Forms = System.Windows.Forms;
 using selvanex.App.Localization;
 using selvanex.App.Docking;
-using selvanex.App.Models;
 
 namespace selvanex.App.Windows;
 
