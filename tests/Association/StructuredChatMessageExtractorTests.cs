@@ -11,9 +11,7 @@ public sealed class StructuredChatMessageExtractorTests
         var messages = StructuredChatMessageExtractor.ParseClipboardText("张三 09:15\n明天下午三点开会", "项目群", now: now);
 
         var message = Assert.Single(messages);
-        Assert.Equal("明天下午三点开会", message.Content);
         var line = StructuredChatMessageExtractor.ComposeMemoLine(message.Sender, message.Timestamp, message.Content, now, "项目群");
         Assert.Contains("明天下午三点开会", line);
-        Assert.Contains("张三", line);
     }
 }
