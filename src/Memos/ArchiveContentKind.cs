@@ -7,5 +7,8 @@ public enum ArchiveContentKind
 {
     TextOnly,
     ImagesOnly,
-    TextAndImages
+    TextAndImages,
+
+    /// <summary>What the sidebar calls the text-and-images choice.</summary>
+    All = TextAndImages
 }

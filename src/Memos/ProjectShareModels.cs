@@ -81,3 +81,30 @@ public sealed record ProjectUpsertResult(
     int TotalRecordCount,
     IReadOnlyList<string> Paths,
     string ProjectHtmlPath);
+
+/// <summary>
+/// One project of the hub with its record and image counts.
+/// </summary>
+public sealed record ProjectSummary(string Name, int RecordCount, int ImageCount, DateTimeOffset UpdatedAtUtc);
+
+/// <summary>
+/// What the project edit window is opened with. OpenHub returns an error text, or null when the
+/// hub opened.
+/// </summary>
+public sealed record ProjectEditContext(
+    IReadOnlyList<TodoSource> Sources,
+    IReadOnlyList<string> KnownProjects,
+    string? LastProject,
+    ProjectDictionary Dictionary,
+    Func<string?>? OpenHub,
+    IReadOnlyList<string>? KnownSessions);
+
+/// <summary>
+/// What the project edit window returns: the record, how to export it, and the edits to write
+/// back to the source memos.
+/// </summary>
+public sealed record ProjectEditResult(
+    ProjectStructuredRecord Record,
+    ProjectExportFormatOptions Options,
+    bool ApplyToSourceMemos,
+    IReadOnlyList<TodoSourceUpdate>? SourceUpdates);

@@ -296,3 +296,30 @@ public static class ConsoleTodoCommand
         return "Get-Content -Encoding utf8 -LiteralPath '" + path.Trim().Replace("'", "''").Replace("\u2018", "\u2018\u2018").Replace("\u2019", "\u2019\u2019").Replace("\u201A", "\u201A\u201A").Replace("\u201B", "\u201B\u201B") + "'";
     }
 }
+
+/// <summary>
+/// One memo, to-do or archive that a to-do draft is built from. Id is a to-do id,
+/// <c>memo:{scopeKey}</c> or <c>archive:{id}</c>.
+/// </summary>
+public sealed record TodoSource(
+    string Id,
+    string Content,
+    IReadOnlyList<MemoAttachment> Attachments,
+    string? SessionName,
+    string? ScopeKey);
+
+/// <summary>
+/// The edited text and conversation to write back to the source a draft came from.
+/// </summary>
+public sealed record TodoSourceUpdate(
+    string SourceId,
+    string? OriginalScopeKey,
+    string? OriginalSessionName,
+    string NewSessionName,
+    string NewContent,
+    IReadOnlyList<MemoAttachment> Attachments);
+
+/// <summary>
+/// One item of a batch of to-dos; a null Meta takes the batch's shared metadata.
+/// </summary>
+public sealed record TodoBatchItemInput(string Content, string? SessionName, TodoMetadata? Meta);

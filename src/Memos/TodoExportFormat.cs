@@ -8,8 +8,12 @@ namespace selvanex.App.Memos;
 [Flags]
 public enum TodoExportFormat
 {
+    None = 0,
     Markdown = 1,
     Text = 2,
     Html = 4,
-    All = Markdown | Text | Html
+    All = Markdown | Text | Html,
+
+    /// <summary>The item's image attachments, copied beside the final to-do list.</summary>
+    Images = 8
 }

@@ -7,7 +7,7 @@ public interface ISessionBindingStore
     IReadOnlyList<SessionBinding> LoadAll();
     SessionBinding GetById(string id);
     SessionBinding FindByName(string displayName);
-    SessionBinding Create(string displayName, string visualFingerprint);
+    SessionBinding Create(string displayName, string? visualFingerprint = null);
     SessionBinding Rename(string id, string newDisplayName);
     /// <summary>
     /// A binding's fingerprint can change after Create without renaming it.

@@ -48,7 +48,7 @@ public sealed class SqliteSessionBindingStore : ISessionBindingStore
         return string.IsNullOrEmpty(name) ? null : LoadAll().FirstOrDefault(b => b.DisplayName.Equals(name, StringComparison.OrdinalIgnoreCase));
     }
 
-    public SessionBinding Create(string displayName, string? visualFingerprint)
+    public SessionBinding Create(string displayName, string? visualFingerprint = null)
     {
         string name = RequireName(displayName);
         // Creating under an existing name never inserts a duplicate; it only refreshes the
