@@ -12,3 +12,6 @@ public sealed record AiNamingItem(int Id, string CurrentName, GroupNamingFields 
 public sealed record AiNamingRequest(string Model, string BodyJson, IReadOnlyList<int> Ids);
 
 public sealed record AiNamingParseResult(IReadOnlyDictionary<int, string> Names, IReadOnlyList<string> Warnings);
+
+/// <summary>One call to the naming endpoint: the reply body on success, otherwise an error that never contains the key.</summary>
+public sealed record AiNamingCallResult(bool Success, string? ResponseBody, string? Error);

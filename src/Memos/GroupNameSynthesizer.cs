@@ -87,7 +87,7 @@ public sealed partial class GroupNameSynthesizer
         }
 
         var dict = Engine.Dictionary;
-        var draft = ProjectStructuredExtractor.Extract(name, corpus, aliases: null, dict);
+        var draft = ProjectStructuredExtractor.Extract(name, memoContent: corpus, knownProjects: null, dict);
         // GenericName / MemberListName 不从群名推产品形态。
         var skipForm = assessment.Issues.Contains(GroupNamingIssue.GenericName)
             || assessment.Issues.Contains(GroupNamingIssue.MemberListName);
@@ -174,7 +174,7 @@ public sealed partial class GroupNameSynthesizer
         }
 
         // 先剥掉已识别的芯片型号/形态词，免得它们粘进短语里。
-        var extracted = ProjectStructuredExtractor.Extract(text, corpus: null, aliases: null, dict);
+        var extracted = ProjectStructuredExtractor.Extract(text, memoContent: null, knownProjects: null, dict);
         foreach (var chip in extracted.ChipModel.Split("、", StringSplitOptions.RemoveEmptyEntries))
         {
             // Each removed term becomes a space, not nothing. Otherwise the text on either side
@@ -229,7 +229,7 @@ public sealed partial class GroupNameSynthesizer
             return string.Empty;
         }
 
-        var nameDraft = ProjectStructuredExtractor.Extract(name, corpus: null, aliases: null, dict);
+        var nameDraft = ProjectStructuredExtractor.Extract(name, memoContent: null, knownProjects: null, dict);
         if (nameDraft.ChipModel.Length > 0
             || FindTopicPhrase(name, dict).Length > 0
             || ProjectDictionary.Match(dict.Solutions, name).Count > 0)

@@ -52,7 +52,7 @@ public sealed class GroupBatchNamingWindow : Window
         _aiButton = UiFactory.Button(
             "AI 辅助命名…",
             OnAiClicked,
-            style: "SecondaryButtonStyle",
+            styleKey: "SecondaryButtonStyle",
             toolTip: "默认关闭；开启后只发送清洗后的群名与关键词，发送前会让你预览确认");
 
         var root = new DockPanel { Margin = new Thickness(14) };
@@ -252,7 +252,7 @@ public sealed class GroupBatchNamingWindow : Window
 
         // The controller does the rename and keeps the old name as an alias. On failure the view
         // model is left untouched, so the row can be retried.
-        var outcome = _controller.RenameBindingKeepingAlias(vm.Row.AppId, vm.Row.BindingId, suggested);
+        var outcome = _controller.RenameBindingKeepingAlias(vm.Row.AppId, vm.Row.BindingId, suggested, publishToWorkBuddy: false);
         if (!outcome.Renamed)
         {
             return new SessionRenameResult(false, outcome.Message);
