@@ -713,7 +713,7 @@ public sealed partial class DockController : IDisposable
 
         var line = StructuredChatMessageExtractor.ComposeMemoLine(
             sender, timestamp?.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture), trimmed,
-            sessionName: CaptureSessionName);
+            boundSessionName: CaptureSessionName);
         Current.Memos.AddTodo(CaptureScopeKey(), line);
         AfterMemoSaved(SavedMessageNotice);
     }
