@@ -19,8 +19,11 @@ public interface ILocalDataDirectoryService
     /// disk.
     /// </summary>
     void EnsureCreated();
-    string OpenInExplorer();
-    string OpenExportsDirectory();
-    string OpenTodoExportsDirectory();
+    /// <summary>
+    /// The Open* members show a folder in Explorer and return an error text, or null on success.
+    /// </summary>
+    string? OpenInExplorer();
+    string? OpenExportsDirectory();
+    string? OpenTodoExportsDirectory();
     void ClearAttachments();
 }

@@ -11,6 +11,7 @@ public sealed class SqliteDatabase
 {
     private readonly string _connectionString;
 
+    /// <summary>Works on the database file at <paramref name="databasePath"/>.</summary>
     public SqliteDatabase(string databasePath)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(databasePath);
@@ -153,15 +154,18 @@ public sealed class SqliteDatabase
         return (T)Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
     }
 
+    /// <summary>The app_state value under <paramref name="key"/>; null when missing.</summary>
     public string? GetState(string key) =>
         Scalar<string?>("SELECT value FROM app_state WHERE key = $key", ("$key", key));
 
+    /// <summary>Inserts or replaces the app_state value under <paramref name="key"/>.</summary>
     public void SetState(string key, string value) =>
         Execute(
             "INSERT INTO app_state(key, value) VALUES($key, $value) ON CONFLICT(key) DO UPDATE SET value = excluded.value",
             ("$key", key),
             ("$value", value));
 
+    /// <summary>Removes the app_state value under <paramref name="key"/>.</summary>
     public void DeleteState(string key) =>
         Execute("DELETE FROM app_state WHERE key = $key", ("$key", key));
 
@@ -172,9 +176,11 @@ public sealed class SqliteDatabase
     public static string Timestamp(DateTimeOffset? value = null) =>
         (value ?? DateTimeOffset.Now).ToString("O", CultureInfo.InvariantCulture);
 
+    /// <summary>Reads a text written by <see cref="Timestamp"/>.</summary>
     public static DateTimeOffset ParseTimestamp(string text) =>
         DateTimeOffset.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
 
+    /// <summary>The column as text, or null when it is NULL.</summary>
     public static string? ReadNullableString(SqliteDataReader reader, int ordinal) =>
         reader.IsDBNull(ordinal) ? null : reader.GetString(ordinal);
 

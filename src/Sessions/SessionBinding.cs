@@ -8,7 +8,7 @@ public sealed record SessionBinding(
     string AppId,
     string AccountScope,
     string DisplayName,
-    string VisualFingerprint,
+    string? VisualFingerprint,
     DateTimeOffset CreatedAt,
     DateTimeOffset UpdatedAt,
     DateTimeOffset? FingerprintUpdatedAt,
