@@ -86,7 +86,7 @@ public sealed class MemoAssociationAlertWindow : Window
         // WS_EX_NOACTIVATE keeps clicks on the alert from activating it, so focus stays in the
         // chat app; WS_EX_TOOLWINDOW keeps it out of the Alt+Tab list. The flags need the native
         // handle, which exists only from SourceInitialized on.
-        SourceInitialized += (_, _) => NativeWindowEnumeration.SetExtendedStyleFlag(new System.Windows.Interop.WindowInteropHelper(this).Handle, NativeWindowEnumeration.WS_EX_NOACTIVATE | NativeWindowEnumeration.WS_EX_TOOLWINDOW, true);
+        SourceInitialized += (_, _) => NativeWindowEnumeration.SetExtendedStyleFlag(new System.Windows.Interop.WindowInteropHelper(this).Handle, NativeWindowEnumeration.WsExNoActivate | NativeWindowEnumeration.WsExToolWindow, true);
     }
 
     /// <summary>

@@ -249,7 +249,7 @@ public sealed class SettingsPanelView : UserControl
 
     private RadioButton Choice(string text, Func<UiSettings, bool> isSelected, Action onSelected)
     {
-        var radio = UiFactory.Radio(text, _groupId, handler: () =>
+        var radio = UiFactory.Radio(text, _groupId, false, () =>
         {
             if (!_loading)
             {

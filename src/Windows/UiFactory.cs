@@ -22,13 +22,13 @@ internal static class UiFactory
     /// <summary>
     /// Wraps by default and has no margin unless one is given.
     /// </summary>
-    public static TextBlock Text(string text, double size = 12, string color = "#374151",
+    public static TextBlock Text(string text, double fontSize = 12, string colorHex = "#374151",
         FontWeight? weight = null, bool wrap = true, Thickness? margin = null)
         => new()
         {
             Text = text,
-            FontSize = size,
-            Foreground = Brush(color),
+            FontSize = fontSize,
+            Foreground = Brush(colorHex),
             FontWeight = weight ?? FontWeights.Normal,
             TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap,
             Margin = margin ?? new Thickness(0),
