@@ -330,6 +330,18 @@ public partial class SidebarWindow : Window
         return null;
     }
 
+    /// <summary>深度优先查找可视树中第一个 T 类型的后代。</summary>
+    private static T? FindDescendant<T>(DependencyObject root) where T : DependencyObject
+    {
+        for (int i = 0; i < VisualTreeHelper.GetChildrenCount(root); i++)
+        {
+            DependencyObject child = VisualTreeHelper.GetChild(root, i);
+            if (child is T match) return match;
+            if (FindDescendant<T>(child) is { } found) return found;
+        }
+        return null;
+    }
+
     private enum SidebarPanel
     {
         Todos = 0,

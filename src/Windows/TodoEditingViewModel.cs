@@ -19,7 +19,7 @@ public sealed class TodoImageViewModel
     public string? Path { get; }
     public System.Windows.Media.ImageSource? Thumbnail { get; }
 
-    private static System.Windows.Media.ImageSource? LoadThumbnail(string? path)
+    internal static System.Windows.Media.ImageSource? LoadThumbnail(string? path, int decodePixelHeight = 112)
     {
         if (path is null)
         {
@@ -33,7 +33,7 @@ public sealed class TodoImageViewModel
             // OnLoad reads the whole file at EndInit so the file is not held open, and Freeze
             // allows use from other threads.
             bitmap.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
-            bitmap.DecodePixelHeight = 112;
+            bitmap.DecodePixelHeight = decodePixelHeight;
             bitmap.UriSource = new Uri(path, UriKind.Absolute);
             bitmap.EndInit();
             bitmap.Freeze();
