@@ -11,6 +11,7 @@ public sealed partial class GroupNamingRuleEngine
         "群", "群聊", "新群聊", "群组", "讨论组", "工作群", "项目群", "微信群", "未命名", "未命名群聊", "未命名会话",
     };
 
+    /// <summary>未给模板时用默认模板。</summary>
     public GroupNamingRuleEngine(GroupNamingTemplate? template = null)
     {
         Template = template ?? GroupNamingTemplate.ParseOrDefault(null);

@@ -10,6 +10,7 @@ public sealed class HttpAiNamingClient : IAiNamingClient, IDisposable
 
     private readonly HttpClient _http;
 
+    /// <summary>自带一个有超时的 HttpClient。</summary>
     public HttpAiNamingClient()
     {
         _http = new HttpClient { Timeout = RequestTimeout };
@@ -48,5 +49,6 @@ public sealed class HttpAiNamingClient : IAiNamingClient, IDisposable
         return new AiNamingCallResult(true, body, null);
     }
 
+    /// <summary>释放 HttpClient。</summary>
     public void Dispose() => _http.Dispose();
 }
