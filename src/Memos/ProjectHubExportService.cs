@@ -159,6 +159,33 @@ public sealed class ProjectHubExportService
         };
     }
 
+    /// <summary>
+    /// 打开项目汇总看板（project-hub-index.html，它链接七维矩阵）；缺失时先生成全局视图（无项目时也写出空看板）。
+    /// 成功为 null，否则为错误信息。
+    /// </summary>
+    public string? OpenHub()
+    {
+        try
+        {
+            EnsureHubIndex();
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        {
+            return ex.Message;
+        }
+        return MemoFileExportService.OpenWithShell(IndexHtmlPath);
+    }
+
+    /// <summary>The write step of <see cref="OpenHub"/>: writes the global views when the index page is missing.</summary>
+    internal void EnsureHubIndex()
+    {
+        lock (_gate)
+        {
+            if (!File.Exists(IndexHtmlPath))
+                WriteGlobalFiles(LoadState());
+        }
+    }
+
     /// <summary>合计：全部会话唯一来源 projects-state.json（按 RecordId 去重覆盖后）。</summary>
     public IReadOnlyList<ProjectSummary> LoadAllProjects()
     {

@@ -460,7 +460,7 @@ internal static class ProjectHubRenderer
     }
 
     // 矩阵报告的筛选脚本：纯静态 DOM。
-    private const string MatrixFilterScript = "<script>(function(){" +
+    internal const string MatrixFilterScript = "<script>(function(){" +
         "var from=document.getElementById('date-from'),to=document.getElementById('date-to');\n" +
         "function pad(n){return n<10?'0'+n:''+n}\n" +
         "function fmt(d){return d.getFullYear()+'-'+pad(d.getMonth()+1)+'-'+pad(d.getDate())}\n" +
@@ -518,7 +518,7 @@ internal static class ProjectHubRenderer
     }
 
     /// <summary>筛选分类按钮组，值经 HTML 转义。</summary>
-    private static void AppendChipGroup(StringBuilder sb, string kind, string label,
+    internal static void AppendChipGroup(StringBuilder sb, string kind, string label,
         IReadOnlyList<(string Value, int Count)> values)
     {
         if (values.Count == 0)
@@ -638,7 +638,7 @@ internal static class ProjectHubRenderer
             ? []
             : text.Replace("\r\n", "\n").Replace('\r', '\n').TrimEnd('\n').Split('\n');
 
-    private static void AppendHtmlHead(StringBuilder sb, string title)
+    internal static void AppendHtmlHead(StringBuilder sb, string title)
     {
         sb.AppendLine("<!DOCTYPE html>");
         sb.AppendLine("<html lang=\"zh-CN\"><head><meta charset=\"utf-8\">");

@@ -289,7 +289,7 @@ public sealed class ProjectSecondaryEditWindow : Window
         var buttons = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right };
         buttons.Children.Add(UiFactory.Button("取消 (Esc)", (_, _) => Close(), "SecondaryButtonStyle", new Thickness(0, 4, 8, 0)));
         buttons.Children.Add(UiFactory.Button("打开项目汇总看板", (_, _) => OpenHub(), "SecondaryButtonStyle", new Thickness(0, 4, 8, 0),
-            "打开 exports\\projects\\project-matrix.html"));
+            "打开 exports\\projects\\project-hub-index.html"));
         buttons.Children.Add(UiFactory.Button("保存并归入项目 prj（生成 HTML / MD / CSV）", (_, _) => TrySave(), "PrimaryButtonStyle", new Thickness(0, 4, 0, 0), "快捷键 Ctrl+Enter"));
 
         var footer = new StackPanel { Margin = new Thickness(0, 4, 0, 0) };
