@@ -9,7 +9,7 @@ public sealed record ExportItem(
     IReadOnlyList<MemoAttachment> Attachments,
     DateTimeOffset Time,
     string SessionName = "",
-    TodoMetadata Meta = null);
+    TodoMetadata? Meta = null);
 
 public sealed record SessionIndexEntry(
     string ScopeKey,
@@ -31,5 +31,5 @@ public sealed record FinalTodoExportResult(
     IReadOnlyList<string> Paths,
     bool IsNew,
     int TotalCount,
-    IReadOnlyList<string> SyncedPaths = null,
-    string SyncWarning = null);
+    IReadOnlyList<string>? SyncedPaths = null,
+    string? SyncWarning = null);

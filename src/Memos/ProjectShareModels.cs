@@ -80,7 +80,7 @@ public sealed record ProjectUpsertResult(
     int ProjectRecordCount,
     int TotalRecordCount,
     IReadOnlyList<string> Paths,
-    string ProjectHtmlPath);
+    string? ProjectHtmlPath);
 
 /// <summary>
 /// One project of the hub with its record and image counts.

@@ -272,7 +272,7 @@ public sealed record FinalTodoDraft(
     string TodoId,
     string Content,
     IReadOnlyList<MemoAttachment> Attachments,
-    TodoMetadata Meta = null!);
+    TodoMetadata? Meta = null);
 
 public sealed record ConsoleTodoSyncOptions(bool AutoSync = true, string? CustomPath = null)
 {
