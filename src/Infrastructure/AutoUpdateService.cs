@@ -5,7 +5,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Net.Http;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Linq;
@@ -41,9 +40,17 @@ public sealed class AutoUpdateService : IDisposable
     public string LastStatus { get; private set; } = $"当前版本 {AppVersionInfo.DisplayVersion}（手动点击更新）";
 
     public AutoUpdateService(string dataRoot, Dispatcher dispatcher, Action<string> notify, Action requestExit)
+        : this(dataRoot, notify, requestExit)
+    {
+        _dispatcher = dispatcher;
+    }
+
+    // 不带 Dispatcher：测试只走清单拉取与下载，不碰剪贴板 / 安装 / 退出（不赋值，免得加载 WPF 类型）。
+#pragma warning disable CS8618
+    internal AutoUpdateService(string dataRoot, Action<string> notify, Action requestExit)
+#pragma warning restore CS8618
     {
         _dataRoot = dataRoot;
-        _dispatcher = dispatcher;
         _notify = notify;
         _requestExit = requestExit;
         _http = new HttpClient { Timeout = VersionCheckTimeout };
@@ -160,7 +167,7 @@ public sealed class AutoUpdateService : IDisposable
         }
     }
 
-    private async Task<(UpdateManifest? Manifest, string? SourceUrl, string Error)> FetchLatestManifestAsync()
+    internal async Task<(UpdateManifest? Manifest, string? SourceUrl, string Error)> FetchLatestManifestAsync()
     {
         var error = "无可用云端更新地址";
         foreach (var candidate in LoadCandidateUrls())
@@ -518,18 +525,11 @@ public sealed class AutoUpdateService : IDisposable
         yield return Path.Combine(_dataRoot, "update-config.json");
     }
 
-    private static Uri ResolvePackageUri(string manifestUrl, string packageUrl)
+    internal static Uri ResolvePackageUri(string manifestUrl, string packageUrl)
     {
         if (Uri.TryCreate(packageUrl, UriKind.Absolute, out var abs))
             return abs;
         return new Uri(new Uri(manifestUrl), packageUrl);
-    }
-
-    private static string ComputeSha256(string filePath)
-    {
-        using var stream = File.OpenRead(filePath);
-        var hash = SHA256.HashData(stream);
-        return Convert.ToHexString(hash).ToLowerInvariant();
     }
 
     private static string? ReadStr(JsonElement element, string prop) =>
