@@ -87,7 +87,7 @@ public sealed class AppRuntime
     public Rectangle? TitleRegion { get; set; }
     public Rectangle? MessageRegion { get; set; }
     public Size TitleRegionWindowSize { get; set; }
-    public string? LastTitleWatchSignature { get; set; }
+    public byte[]? LastTitleWatchSignature { get; set; }
     public string? LastTitleFingerprint { get; set; } = string.Empty;
     public int UnbindEvidenceCount { get; set; }
 

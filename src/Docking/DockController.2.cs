@@ -191,7 +191,7 @@ public sealed partial class DockController : IDisposable
             : DockLayoutCalculator.ComputeEdgeStrip(target.Bounds, placement, _settings, scale, workArea);
         // The alert opens on the outer side of the entry, 6 logical pixels away; at scale 1.5 that
         // gap is 9 physical pixels.
-        var x = _settings.DockSide == LyricsDockSide.Right
+        var x = _settings.DockSide == DockSide.Right
             ? strip.Right + (int)(6 * scale)
             : strip.Left - width - (int)(6 * scale);
         // When it would run past the right edge of the work area it flips to the left of the
@@ -243,7 +243,7 @@ public sealed partial class DockController : IDisposable
             var entry = reference.Value;
             // The toast opens on the side of the entry that faces the screen's inside, mirroring
             // the dock side.
-            x = _settings.DockSide == LyricsDockSide.Right ? entry.Left - width - gap : entry.Right + gap;
+            x = _settings.DockSide == DockSide.Right ? entry.Left - width - gap : entry.Right + gap;
             y = entry.Top;
         }
         else
@@ -450,7 +450,7 @@ public sealed partial class DockController : IDisposable
             ? DockEntryKind.Association
             : !IsBound
                 ? DockEntryKind.Unbound
-                : prompt > 0 ? DockEntryKind.Pending : DockEntryKind.Open;
+                : prompt > 0 ? DockEntryKind.BoundWithTodos : DockEntryKind.Bound;
         var state = new DockEntryState(
             kind == DockEntryKind.Association ? AssociationEntryLabel : CurrentDisplayName, prompt, kind);
         // Skip pushing the same state again unless an invalidation was signalled by a memo or

@@ -42,7 +42,7 @@ public sealed record UiSettings
     public SidebarExpansionCondition ExpansionCondition { get; init; } =
         SidebarExpansionCondition.AutoWhenPendingTodos;
     public EntryMode EntryMode { get; init; } = EntryMode.EdgeStrip;
-    public OpenTrigger OpenTrigger { get; init; } = OpenTrigger.Auto;
+    public OpenTrigger OpenTrigger { get; init; } = OpenTrigger.Hover;
     /// <summary>
     /// All adjustments default to zero, meaning the base layout is used unchanged.
     /// </summary>
@@ -108,7 +108,7 @@ public sealed record UiSettings
     /// Normalize resets undefined enum values, such as an out-of-range integer read from storage,
     /// back to this default.
     /// </summary>
-    public MaximizedLayoutMode MaximizedLayoutMode { get; init; } = MaximizedLayoutMode.FixedDualPane;
+    public MaximizedLayoutMode MaximizedLayoutMode { get; init; } = MaximizedLayoutMode.ReserveSpace;
 
     /// <summary>
     /// The webhook counts as enabled only when the flag is set and the URL is non-blank, so a
@@ -158,7 +158,7 @@ public sealed record UiSettings
         CustomHostProcessNames = (CustomHostProcessNames ?? string.Empty).Trim(),
         AgentWorkspaceDir = (AgentWorkspaceDir ?? string.Empty).Trim().Trim('"'),
         PixPinExecutablePath = (PixPinExecutablePath ?? string.Empty).Trim().Trim('"'),
-        MaximizedLayoutMode = Enum.IsDefined(MaximizedLayoutMode) ? MaximizedLayoutMode : MaximizedLayoutMode.FixedDualPane,
+        MaximizedLayoutMode = Enum.IsDefined(MaximizedLayoutMode) ? MaximizedLayoutMode : MaximizedLayoutMode.ReserveSpace,
     };
 
     // Fall back to the given default whenever the shortcut is empty or whitespace.

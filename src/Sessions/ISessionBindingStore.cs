@@ -6,7 +6,7 @@ public interface ISessionBindingStore
 {
     IReadOnlyList<SessionBinding> LoadAll();
     SessionBinding GetById(string id);
-    SessionBinding FindByName(string displayName);
+    SessionBinding? FindByName(string displayName);
     SessionBinding Create(string displayName, string? visualFingerprint = null);
     SessionBinding Rename(string id, string newDisplayName);
     /// <summary>
@@ -20,5 +20,5 @@ public interface ISessionBindingStore
     /// The current session is held as an id; resolve it with GetById.
     /// </summary>
     string GetCurrentSessionId();
-    void SetCurrentSessionId(string id);
+    void SetCurrentSessionId(string? id);
 }
