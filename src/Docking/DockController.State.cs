@@ -62,8 +62,9 @@ public sealed partial class DockController : IDisposable
         // the Python bridge, then Windows OCR.
         _nativeOcr = new NativeOnnxOcrService(OcrSearchRoots());
         _rapidOcr = new RapidOcrProbeService();
-        _ocr = new PolicyOcrProbeService(
+        _ocr = new OcrEngineChain(
             _nativeOcr,
+            () => _nativeOcr.IsAvailable,
             () => _settings.PreferNativeOnnxOcr,
             new FallbackOcrProbeService(_rapidOcr, new LocalOcrProbeService()));
 
@@ -187,6 +188,8 @@ public sealed partial class DockController : IDisposable
         }
 
         UpdateMouseHook();
+        // The Python bridge checks for its interpreter once; doing it here keeps that off the UI thread.
+        _ = Task.Run(() => _rapidOcr.IsAvailable);
         _updater.Start();
         StartAutoDownloadOcrModels();
         if (_chineseModelsReady)
@@ -391,7 +394,9 @@ public sealed partial class DockController : IDisposable
         {
             try
             {
-                _nativeOcr.WarmUp();
+                // One probe loads the ONNX session, so the first real probe does not pay for it.
+                using var blank = new System.Drawing.Bitmap(32, 32);
+                _nativeOcr.ProbeTitle(blank);
             }
             catch (Exception exception) when (exception is InvalidOperationException or IOException or ArgumentException or NotSupportedException)
             {
