@@ -54,7 +54,7 @@ public sealed partial class MemoAssociationMatcher
                 best = new AssociationHit(
                     memo,
                     score,
-                    score >= StrongThreshold ? AssociationLevel.Strong : AssociationLevel.Weak,
+                    score >= StrongThreshold ? AssociationLevel.Strong : AssociationLevel.Normal,
                     evidence,
                     message.Text);
             }

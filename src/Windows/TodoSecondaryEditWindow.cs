@@ -437,7 +437,7 @@ public sealed class TodoSecondaryEditWindow : Window
 
             var card = new StackPanel();
             card.Children.Add(UiFactory.Text($"第 {i + 1} 条（原备忘对象：{_sources[i].SessionName}）", 11, "#2563EB",
-                font: FontWeights.SemiBold, margin: new Thickness(0, 0, 0, 4)));
+                weight: FontWeights.SemiBold, margin: new Thickness(0, 0, 0, 4)));
 
             var identityRow = new WrapPanel
             {
