@@ -274,8 +274,8 @@ public sealed partial class DockController : IDisposable
         ConversationWindowSnapshot target,
         RecognitionSettings recognition,
         double scale,
-        CaptureRegionSettings userTitle,
-        CaptureRegionSettings userMessage)
+        CaptureRegionSettings? userTitle,
+        CaptureRegionSettings? userMessage)
     {
         try
         {
