@@ -113,7 +113,7 @@ namespace selvanex.App
             directories.EnsureCreated();
             selvanex.App.Infrastructure.WindowDiagnosticLogger.Instance.Configure(directories.LogsDirectory);
             selvanex.App.Infrastructure.WindowDiagnosticLogger.Instance.Info(
-                "无边记 v" + selvanex.App.Windows.SidebarWindow.AppVersion + " 启动");
+                "无边记 v" + selvanex.App.Infrastructure.AppVersionInfo.Current + " 启动");
             var database = new selvanex.App.Memos.SqliteDatabase(directories.DatabasePath);
             database.Initialize();
             selvanex.App.Memos.AppScopeMigrator.Migrate(database);
