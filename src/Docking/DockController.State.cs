@@ -136,9 +136,6 @@ public sealed partial class DockController : IDisposable
 
     public IAttachmentStore Attachments { get; }
 
-    /// <summary>The recognition scheduler's state, for the detection center.</summary>
-    public RecognitionScheduler Scheduler => _scheduler;
-
     /// <summary>Which OCR engine is in use, with the model download state when models are missing.</summary>
     public string OcrRuntimeStatus
     {
