@@ -82,7 +82,7 @@ public sealed partial class DockController : IDisposable
         Exporter = new MemoFileExportService(directories, Attachments);
         _workBuddy = new WorkBuddyIntegrationService(
             () => DateTimeOffset.Now,
-            log: message => WindowDiagnosticLogger.Instance.Warn(message));
+            log: message => WindowDiagnosticLogger.Instance.Info(message));
         _blacklist = AssociationBlacklist.Load(database);
         _matcher = new MemoAssociationMatcher(_blacklist);
 
