@@ -158,7 +158,7 @@ public sealed partial class DockController : IDisposable
 
         _lastTitleWatchAt = now;
         _titleWatchBusy = true;
-        var crop = RescaleRegion(region, runtime.TitleRegionWindowSize, target.Bounds.Size);
+        var crop = MessageAreaGeometry.Rescale(region, runtime.TitleRegionWindowSize, target.Bounds.Size);
         var handle = target.Handle;
         _ = Task.Run(() =>
             {
@@ -209,7 +209,7 @@ public sealed partial class DockController : IDisposable
         _associationBusy = true;
         var scopeKeyAtStart = CurrentScopeKey;
         var memos = runtime.Overview.LoadAllActiveMemos();
-        var crop = RescaleRegion(region, runtime.TitleRegionWindowSize, target.Bounds.Size);
+        var crop = MessageAreaGeometry.Rescale(region, runtime.TitleRegionWindowSize, target.Bounds.Size);
         var handle = target.Handle;
         var matcher = _matcher;
         _ = Task.Run<IReadOnlyList<AssociationHit>>(() =>
@@ -229,23 +229,6 @@ public sealed partial class DockController : IDisposable
             .ContinueWith(
                 task => _dispatcher.BeginInvoke(() => OnAssociationCompleted(scopeKeyAtStart, task)),
                 TaskScheduler.Default);
-    }
-
-    /// <summary>A region measured on a window of another size, scaled to the current size.</summary>
-    private static Rectangle RescaleRegion(Rectangle region, Size measuredOn, Size current)
-    {
-        if (measuredOn.IsEmpty || measuredOn == current)
-        {
-            return region;
-        }
-
-        var sx = current.Width / (double)measuredOn.Width;
-        var sy = current.Height / (double)measuredOn.Height;
-        return new Rectangle(
-            (int)Math.Round(region.X * sx),
-            (int)Math.Round(region.Y * sy),
-            (int)Math.Round(region.Width * sx),
-            (int)Math.Round(region.Height * sy));
     }
 
     private void OnShortcutTriggered(ShortcutAction action)

@@ -17,16 +17,26 @@ public static class MessageAreaGeometry
             return false;
         }
 
-        if (regionWindowSize is { Width: > 0, Height: > 0 } reference && reference != windowBounds.Size)
-        {
-            double scaleX = windowBounds.Width / (double)reference.Width;
-            double scaleY = windowBounds.Height / (double)reference.Height;
-            region = new Rectangle(
-                (int)Math.Round(region.X * scaleX), (int)Math.Round(region.Y * scaleY),
-                (int)Math.Round(region.Width * scaleX), (int)Math.Round(region.Height * scaleY));
-        }
-
+        region = Rescale(region, regionWindowSize ?? Size.Empty, windowBounds.Size);
         region.Offset(windowBounds.Location);
         return region.Contains(x, y);
+    }
+
+    /// <summary>
+    /// A window-relative region measured on a window of size <paramref name="measuredOn"/>, scaled
+    /// to <paramref name="current"/>; unchanged when the size is unknown or the same.
+    /// </summary>
+    public static Rectangle Rescale(Rectangle region, Size measuredOn, Size current)
+    {
+        if (measuredOn.Width <= 0 || measuredOn.Height <= 0 || measuredOn == current)
+        {
+            return region;
+        }
+
+        double scaleX = current.Width / (double)measuredOn.Width;
+        double scaleY = current.Height / (double)measuredOn.Height;
+        return new Rectangle(
+            (int)Math.Round(region.X * scaleX), (int)Math.Round(region.Y * scaleY),
+            (int)Math.Round(region.Width * scaleX), (int)Math.Round(region.Height * scaleY));
     }
 }
