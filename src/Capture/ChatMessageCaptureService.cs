@@ -14,9 +14,16 @@ public sealed class ChatMessageCaptureService
 {
     private const int ClipboardTimeoutMs = 800;
     private const int ClipboardPollMs = 40;
+    private const int ModifierReleaseTimeoutMs = 1000;
+
+    /// <summary>Shift, Alt and the Windows keys: held with Ctrl+C they make another chord.</summary>
+    private static readonly int[] HotkeyModifierKeys = [0x10, 0x12, 0x5B, 0x5C];
 
     [DllImport("user32.dll")]
     private static extern uint GetClipboardSequenceNumber();
+
+    [DllImport("user32.dll")]
+    private static extern short GetAsyncKeyState(int virtualKey);
 
     /// <summary>
     /// 复制当前选区并返回其文字与图片；Ctrl+C 没带来新内容时，改用用户先前已复制到剪贴板的图片。
@@ -46,6 +53,12 @@ public sealed class ChatMessageCaptureService
     /// <summary>发送 Ctrl+C 并等待剪贴板序号变化；超时或发送失败时返回 false。</summary>
     private static async Task<bool> CopySelectionAsync()
     {
+        // The hotkey that started the capture may still be held down.
+        for (int waited = 0; waited < ModifierReleaseTimeoutMs && HotkeyModifierKeys.Any(k => GetAsyncKeyState(k) < 0); waited += ClipboardPollMs)
+        {
+            await Task.Delay(ClipboardPollMs);
+        }
+
         uint before = GetClipboardSequenceNumber();
         try
         {
