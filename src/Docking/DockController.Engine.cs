@@ -18,6 +18,8 @@ public sealed partial class DockController : IDisposable
 {
     /// <summary>Recognitions in a row without evidence for the bound conversation before it is unbound.</summary>
     private const int UnbindAfterMisses = 3;
+    private const string RecheckNewSessionReason = "复核新会话";
+    private const string ConfirmNewSessionReason = "确认新会话";
 
     private void OnTick(object? sender, EventArgs e)
     {
@@ -208,7 +210,6 @@ public sealed partial class DockController : IDisposable
         _lastAssociationAt = now;
         _associationBusy = true;
         var scopeKeyAtStart = CurrentScopeKey;
-        var memos = runtime.Overview.LoadAllActiveMemos();
         var crop = MessageAreaGeometry.Rescale(region, runtime.TitleRegionWindowSize, target.Bounds.Size);
         var handle = target.Handle;
         var matcher = _matcher;
@@ -224,10 +225,16 @@ public sealed partial class DockController : IDisposable
                 var observation = runtime.ChatObserver.Observe(messages);
                 return observation.Skipped || observation.NewMessages.Count == 0
                     ? Array.Empty<AssociationHit>()
-                    : matcher.Match(observation.NewMessages, memos, scopeKeyAtStart);
+                    : matcher.Match(observation.NewMessages, runtime.Overview.LoadAllActiveMemos(), scopeKeyAtStart);
             })
             .ContinueWith(
-                task => _dispatcher.BeginInvoke(() => OnAssociationCompleted(scopeKeyAtStart, task)),
+                task => _dispatcher.BeginInvoke(() =>
+                {
+                    OnAssociationCompleted(scopeKeyAtStart, task);
+                    // A switch made while the observer was reading resets it only now.
+                    _observerResetPending?.ChatObserver.Reset();
+                    _observerResetPending = null;
+                }),
                 TaskScheduler.Default);
     }
 
@@ -372,7 +379,7 @@ public sealed partial class DockController : IDisposable
         var scopeBefore = CurrentScopeKey;
         if (_detail is null && !runtime.IsManualBindingProtected(DateTimeOffset.Now))
         {
-            ApplyRecognition(runtime, outcome);
+            ApplyRecognition(runtime, outcome, reason);
         }
 
         RaiseStateChanged();
@@ -382,7 +389,7 @@ public sealed partial class DockController : IDisposable
         }
     }
 
-    private void ApplyRecognition(AppRuntime runtime, RecognitionOutcome outcome)
+    private void ApplyRecognition(AppRuntime runtime, RecognitionOutcome outcome, string? reason)
     {
         if (outcome.Evidence is { IsStrong: true, Binding: { } strong })
         {
@@ -398,17 +405,13 @@ public sealed partial class DockController : IDisposable
             return;
         }
 
-        var name = outcome.CleanedName;
-        if (!outcome.OcrMatch.IsReliable && runtime.Sessions.FindByName(name) is null)
+        // A name that no saved session reaches the matcher's tolerance for is a new conversation.
+        var tolerance = _recognitionStore.Load(runtime.Scope.AppId).Tolerance;
+        if ((outcome.OcrMatch.Best is null || outcome.OcrMatch.BestScore < tolerance)
+            && AdmitNewSession(runtime, outcome.CleanedName, outcome, reason) is { } created)
         {
-            var created = outcome.OcrMatch.Best is null || outcome.OcrMatch.BestScore < AmbiguousBindingResolver.AdoptScore
-                ? AdmitNewSession(runtime, name, outcome)
-                : null;
-            if (created is not null)
-            {
-                SwitchTo(runtime, created);
-                return;
-            }
+            SwitchTo(runtime, created);
+            return;
         }
 
         if (runtime.CurrentBindingId is null || outcome.OcrSkipped)
@@ -416,23 +419,28 @@ public sealed partial class DockController : IDisposable
             return;
         }
 
-        // A bound conversation that recognition keeps failing to confirm is let go.
+        // A bound conversation that recognition keeps failing to confirm is let go; the title may
+        // not change again, so recognition looks again until then.
         runtime.UnbindEvidenceCount++;
-        if (runtime.UnbindEvidenceCount >= UnbindAfterMisses)
+        if (runtime.UnbindEvidenceCount < UnbindAfterMisses)
         {
-            WindowDiagnosticLogger.Instance.Info("连续未识别到当前会话，解除绑定");
-            runtime.SetCurrentBinding(null);
-            runtime.Sessions.SetCurrentSessionId(null);
-            runtime.UnbindEvidenceCount = 0;
-            ClearAssociations();
+            _scheduler.Request("复核当前会话");
+            return;
         }
+
+        WindowDiagnosticLogger.Instance.Info("连续未识别到当前会话，解除绑定");
+        runtime.SetCurrentBinding(null);
+        runtime.Sessions.SetCurrentSessionId(null);
+        runtime.UnbindEvidenceCount = 0;
+        ClearAssociations();
     }
 
     /// <summary>
     /// Creates a session for a name no saved session has, when <see cref="AutomaticSessionRegistration"/>
-    /// admits it now or after its recheck; null while it still waits.
+    /// admits it now or on its second reading; null while it still waits. The second reading is
+    /// asked for once per candidate.
     /// </summary>
-    private SessionBinding? AdmitNewSession(AppRuntime runtime, string name, RecognitionOutcome outcome)
+    private SessionBinding? AdmitNewSession(AppRuntime runtime, string name, RecognitionOutcome outcome, string? reason)
     {
         var admission = AutomaticSessionRegistration.DecideAdmission(name, outcome.OcrConfidence, outcome.TrustedSource);
         var confirmed = admission switch
@@ -444,12 +452,16 @@ public sealed partial class DockController : IDisposable
         };
         if (confirmed is null)
         {
-            if (admission == NewSessionAdmission.DelayedRecheck)
+            if (admission == NewSessionAdmission.DelayedRecheck && reason != RecheckNewSessionReason)
             {
                 // A second look shortly after, past the chat app's switching transients.
                 _ = Task.Delay(AutomaticSessionRegistration.RecheckDelayMs).ContinueWith(
-                    _ => _dispatcher.BeginInvoke(() => _scheduler.Request("复核新会话")),
+                    _ => _dispatcher.BeginInvoke(() => _scheduler.Request(RecheckNewSessionReason)),
                     TaskScheduler.Default);
+            }
+            else if (admission == NewSessionAdmission.StrictObserve && reason != ConfirmNewSessionReason)
+            {
+                _scheduler.Request(ConfirmNewSessionReason);
             }
 
             return null;

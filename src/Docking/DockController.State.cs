@@ -44,6 +44,7 @@ public sealed partial class DockController : IDisposable
     private readonly WorkBuddyIntegrationService _workBuddy;
     private DateTimeOffset _lastTitleWatchAt;
     private DateTimeOffset _lastAssociationAt;
+    private AppRuntime? _observerResetPending;
 
     public DockController(ILocalDataDirectoryService directories, SqliteDatabase database)
     {
@@ -180,6 +181,7 @@ public sealed partial class DockController : IDisposable
         {
             if (_shortcut.Register(action, shortcut) is { } failure)
             {
+                WindowDiagnosticLogger.Instance.Warn(failure);
                 RaiseNotice(failure);
             }
         }
@@ -308,7 +310,15 @@ public sealed partial class DockController : IDisposable
         if (changed)
         {
             ClearAssociations();
-            runtime.ChatObserver.Reset();
+            // The association check reads through the observer off the UI thread.
+            if (_associationBusy)
+            {
+                _observerResetPending = runtime;
+            }
+            else
+            {
+                runtime.ChatObserver.Reset();
+            }
         }
     }
 
@@ -361,7 +371,7 @@ public sealed partial class DockController : IDisposable
                     {
                         Exporter.ExportSession(snapshot.ScopeKey, snapshot.SessionName, snapshot.Todos, snapshot.Archives);
                     }
-                    catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException)
+                    catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException or System.Text.Json.JsonException)
                     {
                         WindowDiagnosticLogger.Instance.Warn($"会话导出失败：{snapshot.SessionName} {exception.Message}");
                     }

@@ -47,6 +47,12 @@ public static class AppScopeMigrator
                 SqliteDatabase.Execute(connection, null, $"ALTER TABLE {table} ADD COLUMN account_scope TEXT NOT NULL DEFAULT '{AppScope.DefaultAccountScope}'");
                 altered++;
             }
+
+            // The alias upsert conflicts on this key, which an older alias table lacks.
+            if (table == "session_binding_ocr_aliases")
+            {
+                SqliteDatabase.Execute(connection, null, "CREATE UNIQUE INDEX IF NOT EXISTS ux_session_binding_ocr_aliases_scope ON session_binding_ocr_aliases(app_id, account_scope, alias_text)");
+            }
         }
         return altered;
     }

@@ -29,7 +29,10 @@ public sealed class AppScopeMigratorTests
 
         var store = new SqliteCurrentMemoStore(temp.Database, AppScope.WeChatDefault);
         Assert.Equal("old todo", Assert.Single(store.LoadTodos("b1")).Content);
-        Assert.Equal("老群", Assert.Single(new SqliteSessionBindingStore(temp.Database, AppScope.WeChatDefault).LoadAll()).DisplayName);
+        var sessions = new SqliteSessionBindingStore(temp.Database, AppScope.WeChatDefault);
+        sessions.AddOcrAlias("b1", "老群l");
+        sessions.AddOcrAlias("b1", "老群l");
+        Assert.Equal("老群", Assert.Single(sessions.LoadAll()).DisplayName);
         Assert.Equal(2, store.CountAllActive());
         Assert.Equal(0, new SqliteCurrentMemoStore(temp.Database, AppScope.WeWorkDefault).CountAllActive());
     }
