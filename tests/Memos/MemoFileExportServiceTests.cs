@@ -10,13 +10,13 @@ public sealed class MemoFileExportServiceTests : IDisposable
 
     private readonly string _root = Path.Combine(Path.GetTempPath(), "sidememo-export-" + Guid.NewGuid().ToString("N"));
     private readonly LocalDataDirectoryService _dirs;
-    private readonly FolderAttachmentStore _store;
+    private readonly LocalAttachmentStore _store;
     private readonly MemoFileExportService _exporter;
 
     public MemoFileExportServiceTests()
     {
         _dirs = new LocalDataDirectoryService(_root);
-        _store = new FolderAttachmentStore(_dirs.AttachmentsDirectory);
+        _store = new LocalAttachmentStore(_dirs);
         _exporter = new MemoFileExportService(_dirs, _store, () => Now);
     }
 
@@ -122,20 +122,4 @@ public sealed class MemoFileExportServiceTests : IDisposable
         Assert.Contains("客户群2", index);
         Assert.Contains("· 待办 &lt;x&gt;", index);
     }
-}
-
-/// <summary>Test stand-in for the attachment store: files directly under one folder.</summary>
-internal sealed class FolderAttachmentStore(string root) : IAttachmentStore
-{
-    public MemoAttachment Save(byte[] imageBytes, string extension = ".png")
-    {
-        var name = Guid.NewGuid().ToString("N") + extension;
-        Directory.CreateDirectory(root);
-        File.WriteAllBytes(Path.Combine(root, name), imageBytes);
-        return new MemoAttachment(name, name, name, DateTimeOffset.Now);
-    }
-
-    public string ResolvePath(MemoAttachment attachment) => Path.Combine(root, attachment.RelativePath);
-
-    public void Delete(MemoAttachment attachment) => File.Delete(ResolvePath(attachment));
 }

@@ -12,7 +12,7 @@ public sealed class ProjectHubExportServiceTests : IDisposable
     public void EmptyHubGetsIndexAndUpsertedRecordIsListed()
     {
         var dirs = new LocalDataDirectoryService(_root);
-        var hub = new ProjectHubExportService(dirs, new FolderAttachmentStore(dirs.AttachmentsDirectory));
+        var hub = new ProjectHubExportService(dirs, new LocalAttachmentStore(dirs));
 
         hub.EnsureHubIndex();
         Assert.Contains("暂无项目", File.ReadAllText(hub.IndexHtmlPath));
