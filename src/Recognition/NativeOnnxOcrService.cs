@@ -41,17 +41,11 @@ public sealed class NativeOnnxOcrService : IOcrProbeService, IDisposable
 
     public string Name => EngineName;
 
-    /// <summary>模型文件齐备且未加载失败时为 true。</summary>
-    public bool IsAvailable
-    {
-        get
-        {
-            lock (_gate)
-            {
-                return _models != null && !_disposed;
-            }
-        }
-    }
+    /// <summary>
+    /// 模型文件齐备且未加载失败时为 true。Read without the lock, so the settings window does not
+    /// wait for a running recognition.
+    /// </summary>
+    public bool IsAvailable => Volatile.Read(ref _models) != null && !Volatile.Read(ref _disposed);
 
     /// <summary>面向界面的引擎状态说明。</summary>
     public string StatusDetail { get; private set; }
