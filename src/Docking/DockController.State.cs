@@ -46,6 +46,7 @@ public sealed partial class DockController : IDisposable
     private DateTimeOffset _lastAssociationAt;
     private AppRuntime? _observerResetPending;
 
+    /// <summary>Builds every store, engine and service; call on the UI thread, then <see cref="Start"/>.</summary>
     public DockController(ILocalDataDirectoryService directories, SqliteDatabase database)
     {
         _directories = directories ?? throw new ArgumentNullException(nameof(directories));
@@ -101,11 +102,22 @@ public sealed partial class DockController : IDisposable
         _timer.Tick += OnTick;
     }
 
+    /// <summary>The program should exit (tray, entry menu or an update that installs).</summary>
     public event Action? ExitRequested;
+
+    /// <summary>The binding, mode or entry state changed.</summary>
     public event Action? StateChanged;
+
+    /// <summary>Memos or to-dos changed.</summary>
     public event Action? MemosChanged;
+
+    /// <summary>The association hits changed.</summary>
     public event Action? AssociationsChanged;
+
+    /// <summary>A message for the user.</summary>
     public event Action<string>? Notice;
+
+    /// <summary>Settings were saved.</summary>
     public event Action<UiSettings>? SettingsChanged;
 
     /// <summary>The runtime of the chat app that is in front (or was last).</summary>
@@ -114,10 +126,13 @@ public sealed partial class DockController : IDisposable
     /// <summary>The live binding of the current app; the stored id is the source of truth.</summary>
     public SessionBinding? CurrentBinding => Current.ResolveCurrentBinding();
 
+    /// <summary>Whether the current app's conversation is bound.</summary>
     public bool IsBound => CurrentBinding is not null;
 
+    /// <summary>Whether the sidebar shows another conversation's memo (detail mode).</summary>
     public bool IsDetailMode => _detail is not null;
 
+    /// <summary>The name of the conversation shown in detail mode, else empty.</summary>
     public string DetailDisplayName => _detail?.DisplayName ?? string.Empty;
 
     /// <summary>The scope the sidebar shows and edits: the detail memo, else the live binding.</summary>
@@ -129,12 +144,16 @@ public sealed partial class DockController : IDisposable
     /// </summary>
     public string CurrentDisplayName => _detail?.DisplayName ?? CurrentBinding?.DisplayName ?? UnboundExportName;
 
+    /// <summary>The current chat app's name.</summary>
     public string AppDisplayName => _selection.Current.DisplayName;
 
+    /// <summary>The saved, normalized settings.</summary>
     public UiSettings Settings => _settings;
 
+    /// <summary>The current app's memo store.</summary>
     public ICurrentMemoStore Memos => Current.Memos;
 
+    /// <summary>The image attachment store under the data folder.</summary>
     public IAttachmentStore Attachments { get; }
 
     /// <summary>Which OCR engine is in use, with the model download state when models are missing.</summary>
@@ -202,6 +221,7 @@ public sealed partial class DockController : IDisposable
         RaiseStateChanged();
     }
 
+    /// <summary>Stops the timer and services and closes every window; safe to call twice.</summary>
     public void Dispose()
     {
         if (_disposed)
@@ -265,9 +285,11 @@ public sealed partial class DockController : IDisposable
         }
     }
 
+    /// <summary>Checks the update manifest and installs a newer version.</summary>
     public Task<UpdateCheckResult> CheckForUpdatesAsync(bool showWindow) =>
         _updater.CheckAndApplyAsync(manual: showWindow);
 
+    /// <summary>Hands the update package's address to a download tool and tells the user.</summary>
     public async Task DownloadUpdateWithExternalToolAsync() =>
         RaiseNotice(await _updater.DownloadWithExternalToolAsync());
 
