@@ -17,6 +17,7 @@ public sealed record ConversationHostDescriptor(
 {
     /// <summary>主窗口的最小尺寸；最小化的窗口不受此限。</summary>
     public const int MinWidth = 400;
+    /// <summary>主窗口的最小高度；最小化的窗口不受此限。</summary>
     public const int MinHeight = 300;
 
     /// <summary>该宿主备忘所在的应用/账号范围。</summary>

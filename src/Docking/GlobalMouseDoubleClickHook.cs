@@ -39,6 +39,7 @@ public sealed class GlobalMouseDoubleClickHook : IDisposable
         public nint ExtraInfo;
     }
 
+    /// <summary>创建未安装的钩子；须在 UI 线程调用，事件经该线程的调度器触发。</summary>
     public GlobalMouseDoubleClickHook()
     {
         _callback = OnMouseEvent;
@@ -81,6 +82,7 @@ public sealed class GlobalMouseDoubleClickHook : IDisposable
         _hasPreviousClick = false;
     }
 
+    /// <summary>卸载钩子。</summary>
     public void Dispose() => Uninstall();
 
     private nint OnMouseEvent(int code, nint wParam, nint lParam)

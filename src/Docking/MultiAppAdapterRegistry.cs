@@ -20,23 +20,29 @@ public static class MultiAppAdapterRegistry
     private static readonly char[] ListSeparators = [';', ','];
     private static readonly char[] InvalidProcessNameChars = ['\\', '/', ':', '*', '?', '"', '<', '>', '|'];
 
+    /// <summary>微信：始终启用，读取会话内容。</summary>
     public static ConversationHostDescriptor WeChat { get; } = new(
         ConversationHostKind.WeChat, AppScope.WeChatDefault.AppId, "微信",
         ["Weixin", "WeChat", "WeChatAppEx"], DockPlacementProfile.WeChat, ReadsConversationContent: true);
 
+    /// <summary>企业微信：始终启用，读取会话内容。</summary>
     public static ConversationHostDescriptor WeWork { get; } = new(
         ConversationHostKind.WeWork, AppScope.WeWorkDefault.AppId, "企业微信",
         ["WXWork"], DockPlacementProfile.WeWork, ReadsConversationContent: true);
 
+    /// <summary>Outlook（含新版 olk）：可选，只贴边。</summary>
     public static ConversationHostDescriptor Outlook { get; } = new(
         ConversationHostKind.Outlook, "outlook", "Outlook", ["OUTLOOK", "olk"], DockPlacementProfile.WeChat);
 
+    /// <summary>QQ：可选，只贴边。</summary>
     public static ConversationHostDescriptor Qq { get; } = new(
         ConversationHostKind.Qq, "qq", "QQ", ["QQ"], DockPlacementProfile.WeChat);
 
+    /// <summary>飞书（含 Lark）：可选，只贴边。</summary>
     public static ConversationHostDescriptor Feishu { get; } = new(
         ConversationHostKind.Feishu, "feishu", "飞书", ["Feishu", "Lark"], DockPlacementProfile.WeChat);
 
+    /// <summary>钉钉：可选，只贴边。</summary>
     public static ConversationHostDescriptor DingTalk { get; } = new(
         ConversationHostKind.DingTalk, "dingtalk", "钉钉", ["DingTalk"], DockPlacementProfile.WeChat);
 

@@ -12,6 +12,7 @@ public sealed class IntegrationDataSource
     private readonly ProjectHubExportService _projectHub;
     private readonly GroupNamingTemplate _template;
 
+    /// <summary>由各范围的会话/备忘存储、导出服务与群命名模板组成。</summary>
     public IntegrationDataSource(
         IReadOnlyList<GroupNamingSource> sources,
         MemoFileExportService exporter,
@@ -50,8 +51,10 @@ public sealed class IntegrationDataSource
             template);
     }
 
+    /// <summary>每个应用/账号范围一组会话与备忘存储。</summary>
     public IReadOnlyList<GroupNamingSource> Sources { get; }
 
+    /// <summary>按群命名模板新建批量命名服务；不给 <paramref name="client"/> 时 AI 命名报告未配置。</summary>
     public AiBatchGroupNamingService CreateNamingService(IAiNamingClient? client = null) =>
         new(new GroupNameSynthesizer(new GroupNamingRuleEngine(_template)), client);
 
@@ -76,6 +79,7 @@ public sealed class IntegrationDataSource
     /// <summary>汇总待办清单的快照。</summary>
     public IReadOnlyList<FinalTodoSnapshot> LoadTodos() => _exporter.LoadFinalTodos();
 
+    /// <summary>全部项目结构化记录。</summary>
     public IReadOnlyList<ProjectStructuredRecord> LoadProjectRecords() => _projectHub.LoadAllRecords();
 
     /// <summary>WorkBuddy 同步包：全部会话（含命名评估）、汇总待办与项目记录。</summary>

@@ -14,11 +14,17 @@ namespace selvanex.App.Memos;
 /// </summary>
 public sealed class MemoFileExportService
 {
+    /// <summary>汇总待办的权威清单文件名。</summary>
     public const string ManifestFileName = "todo.json";
+    /// <summary>汇总待办清单 .md/.txt/.html 的主文件名。</summary>
     public const string ListBaseName = "todo-list";
+    /// <summary>默认控制台待办文件名。</summary>
     public const string ConsoleTodoFileName = "console_todo.md";
+    /// <summary>待办图片复制到的子目录名。</summary>
     public const string ImagesFolderName = "todo-images";
+    /// <summary>按会话导出的索引文件名（导出根目录下）。</summary>
     public const string SessionIndexFileName = "sessions-index.json";
+    /// <summary>会话索引的 HTML 页面文件名（导出根目录下）。</summary>
     public const string SessionIndexHtmlName = "index.html";
 
     private const string UnnamedSession = "未命名会话";
@@ -41,6 +47,7 @@ public sealed class MemoFileExportService
     private readonly Func<DateTimeOffset> _clock;
     private readonly object _gate = new();
 
+    /// <summary><paramref name="clock"/> 给出导出时间，默认当前时间。</summary>
     public MemoFileExportService(
         ILocalDataDirectoryService directories,
         IAttachmentStore attachments,

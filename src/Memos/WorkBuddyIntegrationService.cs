@@ -12,8 +12,11 @@ namespace selvanex.App.Memos;
 /// </summary>
 public sealed class WorkBuddyIntegrationService
 {
+    /// <summary>交换目录里的同步包文件名。</summary>
     public const string BundleFileName = "workbuddy_sync_bundle.json";
+    /// <summary>交换目录里的事件流文件名（每行一个 JSON 事件）。</summary>
     public const string EventsFileName = "workbuddy_events.jsonl";
+    /// <summary>交换目录里由 WorkBuddy 写入的入站文件名。</summary>
     public const string InboundFileName = "workbuddy_inbound.json";
 
     private static readonly JsonSerializerOptions JsonOptions = new()
@@ -84,6 +87,7 @@ public sealed class WorkBuddyIntegrationService
         return path;
     }
 
+    /// <summary>新建事件：随机 Id、时钟给出的时间，<paramref name="data"/> 为 null 时为空字典。</summary>
     public WorkBuddyEvent CreateEvent(string type, string summary, IReadOnlyDictionary<string, string>? data) =>
         new(Guid.NewGuid().ToString("N"), type, _clock(), summary, data ?? new Dictionary<string, string>());
 

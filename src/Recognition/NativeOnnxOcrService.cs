@@ -39,6 +39,7 @@ public sealed class NativeOnnxOcrService : IOcrProbeService, IDisposable
         Reload();
     }
 
+    /// <summary>引擎名 onnx-rapidocrnet。</summary>
     public string Name => EngineName;
 
     /// <summary>
@@ -64,10 +65,13 @@ public sealed class NativeOnnxOcrService : IOcrProbeService, IDisposable
         }
     }
 
+    /// <summary>识别标题图像，各行合并为一个标题结果。</summary>
     public OcrTitleResult ProbeTitle(System.Drawing.Bitmap titleBitmap) => ToTitleResult(RecognizeImage(ToPng(titleBitmap)));
 
+    /// <summary>识别聊天图像，每个文字块一行。</summary>
     public OcrChatResult ProbeChat(System.Drawing.Bitmap chatBitmap) => RecognizeImage(ToPng(chatBitmap));
 
+    /// <summary>释放已加载的 ONNX 会话；之后的识别都返回 Failure。</summary>
     public void Dispose()
     {
         lock (_gate)

@@ -12,6 +12,7 @@ public sealed class OcrEngineChain : IOcrProbeService
     private readonly Func<bool> _preferNative;
     private readonly IOcrProbeService _secondary;
 
+    /// <summary><paramref name="nativeAvailable"/> 与 <paramref name="preferNative"/> 在每次探测时读取。</summary>
     public OcrEngineChain(
         IOcrProbeService native,
         Func<bool> nativeAvailable,
@@ -24,11 +25,14 @@ public sealed class OcrEngineChain : IOcrProbeService
         _secondary = secondary ?? throw new ArgumentNullException(nameof(secondary));
     }
 
+    /// <summary>两层引擎名，以 → 连接。</summary>
     public string Name => $"{_native.Name}→{_secondary.Name}";
 
+    /// <summary>按 <see cref="OcrFallbackPolicy.ProbeTitle"/> 的回退顺序识别标题。</summary>
     public OcrTitleResult ProbeTitle(System.Drawing.Bitmap titleBitmap) =>
         OcrFallbackPolicy.ProbeTitle(_native, _nativeAvailable(), _preferNative(), titleBitmap, _secondary.ProbeTitle);
 
+    /// <summary>按 <see cref="OcrFallbackPolicy.ProbeChat"/> 的回退顺序识别聊天行。</summary>
     public OcrChatResult ProbeChat(System.Drawing.Bitmap chatBitmap) =>
         OcrFallbackPolicy.ProbeChat(_native, _nativeAvailable(), _preferNative(), chatBitmap, _secondary.ProbeChat);
 }

@@ -18,6 +18,7 @@ public sealed class OcrModelDownloadService
     private readonly string _targetDirectory;
     private readonly HttpClient _http;
 
+    /// <summary>从 <paramref name="baseUrl"/> 下载到 <paramref name="targetDirectory"/>；不给 <paramref name="httpClient"/> 时用共享客户端。</summary>
     public OcrModelDownloadService(string baseUrl, string targetDirectory, HttpClient? httpClient = null)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(baseUrl);

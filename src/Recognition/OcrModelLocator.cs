@@ -8,9 +8,13 @@ public sealed record OcrModelPaths(string Det, string Cls, string Rec, string Ke
 /// </summary>
 public static class OcrModelLocator
 {
+    /// <summary>文字检测模型文件名。</summary>
     public const string DetFileName = "ch_PP-OCRv5_mobile_det.onnx";
+    /// <summary>文本行方向分类模型文件名。</summary>
     public const string ClsFileName = "ch_PP-LCNet_x0_25_textline_ori_cls_mobile.onnx";
+    /// <summary>中文识别模型文件名。</summary>
     public const string ChineseRecFileName = "ch_PP-OCRv5_rec_mobile_infer.onnx";
+    /// <summary>中文识别字典文件名。</summary>
     public const string ChineseKeysFileName = "ppocrv5_dict.txt";
 
     /// <summary>

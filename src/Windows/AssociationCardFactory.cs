@@ -8,6 +8,7 @@ namespace selvanex.App.Windows;
 /// <summary>联想命中卡片：对方会话、等级行、词库行与备忘摘要，点击打开该备忘。</summary>
 internal static class AssociationCardFactory
 {
+    /// <summary>为一条联想命中建卡片；点击整张卡片时以该命中调用 <paramref name="onOpen"/>。</summary>
     public static Border Create(AssociationHit hit, Action<AssociationHit> onOpen)
     {
         var stack = new StackPanel();

@@ -16,6 +16,7 @@ public sealed class CaptureToastWindow : Window
     private readonly Border _border;
     private readonly DispatcherTimer _hideTimer = new() { Interval = TimeSpan.FromSeconds(4) };
 
+    /// <summary>创建置顶、不激活、不进任务栏的提示窗口；调用方按 <see cref="ShowMessage"/> 返回的大小放置。</summary>
     public CaptureToastWindow()
     {
         // The caller sets the bounds from the returned size, so the window does not size to its

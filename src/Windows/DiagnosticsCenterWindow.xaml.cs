@@ -4,10 +4,11 @@ using selvanex.App.Docking;
 namespace selvanex.App.Windows;
 
 /// <summary>检测中心窗口：承载与侧边栏“诊”面板相同的 DiagnosticsPanelView。</summary>
-public partial class DiagnosticsCenterWindow : Window
+public sealed partial class DiagnosticsCenterWindow : Window
 {
     private readonly DiagnosticsPanelView _panel;
 
+    /// <summary>用 <paramref name="controller"/> 的状态建检测中心面板。</summary>
     public DiagnosticsCenterWindow(DockController controller)
     {
         InitializeComponent();

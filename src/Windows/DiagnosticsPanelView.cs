@@ -26,6 +26,7 @@ public sealed class DiagnosticsPanelView : UserControl
     /// <summary>1 while a refresh from the logger's Changed event is queued, so a burst of log lines queues one.</summary>
     private int _refreshQueued;
 
+    /// <summary>建面板；只在可视树中时订阅日志变化并刷新。</summary>
     public DiagnosticsPanelView(DockController controller)
     {
         _controller = controller ?? throw new ArgumentNullException(nameof(controller));

@@ -22,6 +22,7 @@ public sealed class DockBubbleWindow : Window
     private readonly Ellipse _disc = new();
     private readonly TextBlock _countText;
 
+    /// <summary>创建置顶、不激活的悬浮球；大小与位置由控制器设置。</summary>
     public DockBubbleWindow()
     {
         // The controller sizes and places the window as a square, so the content stretches and
@@ -71,14 +72,23 @@ public sealed class DockBubbleWindow : Window
         Apply(DockEntryState.Initial);
     }
 
+    /// <summary>鼠标停留片刻（未在拖动）。</summary>
     public event Action? EntryHovered;
+    /// <summary>按下后移动超过阈值，开始拖动。</summary>
     public event Action? DragStarted;
+    /// <summary>拖动中，光标相对按下点的屏幕像素偏移 (dx, dy)。</summary>
     public event Action<int, int>? DragMoved;
+    /// <summary>拖动后松开鼠标。</summary>
     public event Action? DragCompleted;
+    /// <summary>单击（未拖动）。</summary>
     public event Action? EntryClicked;
+    /// <summary>双击。</summary>
     public event Action? EntryDoubleClicked;
+    /// <summary>右键菜单的 Recognize 项。</summary>
     public event Action? RecognizeRequested;
+    /// <summary>右键菜单的 All memos 项。</summary>
     public event Action? AllMemosRequested;
+    /// <summary>右键菜单的 Exit 项。</summary>
     public event Action? ExitRequested;
 
     /// <summary>按入口状态设置颜色、待办数与会话名提示。</summary>
