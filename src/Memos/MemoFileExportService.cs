@@ -184,7 +184,7 @@ public sealed class MemoFileExportService
         }
     }
 
-    /// <summary>打开某一格式的汇总待办（缺失时先生成）；多种格式或图片时打开待办导出目录。返回 null 或错误信息。</summary>
+    /// <summary>打开某一格式的汇总待办（先按 todo.json 重写该格式）；多种格式或图片时打开待办导出目录。返回 null 或错误信息。</summary>
     public string? OpenFinalTodo(TodoExportFormat format)
     {
         if (format is not (TodoExportFormat.Markdown or TodoExportFormat.Text or TodoExportFormat.Html))
@@ -194,8 +194,7 @@ public sealed class MemoFileExportService
         {
             lock (_gate)
             {
-                if (!File.Exists(path))
-                    WriteFinalLists(LoadManifest(), format);
+                WriteFinalLists(LoadManifest(), format);
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)

@@ -50,6 +50,14 @@ public sealed class MemoFileExportServiceTests : IDisposable
         var updated = todos.Single(t => t.TodoId == "t1");
         // A null Meta keeps the entry's sender and date read from the first version's header.
         Assert.Equal(("周五交付（改）", "张三", "2025-06-10 09:05"), (updated.Content, updated.Sender, updated.MessageDate));
+
+        // OpenFinalTodo writes the asked list from todo.json first, so an item added as Text shows in the HTML list.
+        _exporter.AddItemsToFinalTodoList([Draft("t3", "call back")], TodoExportFormat.Html, NoSync);
+        _exporter.AddItemsToFinalTodoList([Draft("t4", "send invoice")], TodoExportFormat.Text, NoSync);
+        _exporter.OpenFinalTodo(TodoExportFormat.Html);
+        var html = File.ReadAllText(TodoFile("todo-list.html"));
+        Assert.Contains("call back", html);
+        Assert.Contains("send invoice", html);
     }
 
     [Fact]
