@@ -156,7 +156,11 @@ public partial class SidebarWindow
             TodoItemViewModel viewModel = CreateViewModel(todo);
             // Out-of-range index appends; an index equal to Count also appends.
             if (insertIndex.HasValue && insertIndex.Value >= 0 && insertIndex.Value <= _todos.Count)
+            {
+                // The store appends a new to-do; the order with the inserted card is saved.
                 _todos.Insert(insertIndex.Value, viewModel);
+                _controller.Memos.ReorderTodos(_controller.CurrentScopeKey, _todos.Select(t => t.Id).ToList());
+            }
             else
                 _todos.Add(viewModel);
             UpdateEmptyHint();
