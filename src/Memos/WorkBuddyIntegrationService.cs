@@ -203,14 +203,16 @@ public sealed class WorkBuddyIntegrationService
         var groupNames = new List<WorkBuddyGroupNameSuggestion>();
         foreach (var (item, index) in (inbound.GroupNames ?? []).Select((item, index) => (item, index)))
         {
-            if (string.IsNullOrWhiteSpace(item?.BindingId) || string.IsNullOrWhiteSpace(item.SuggestedName))
+            // Without a bindingId the entry is matched by its originalName.
+            if (string.IsNullOrWhiteSpace(item?.SuggestedName)
+                || (string.IsNullOrWhiteSpace(item.BindingId) && string.IsNullOrWhiteSpace(item.OriginalName)))
             {
-                warnings.Add($"groupNames 第 {index + 1} 条缺少 bindingId 或 suggestedName，已跳过。");
+                warnings.Add($"groupNames 第 {index + 1} 条缺少 bindingId/originalName 或 suggestedName，已跳过。");
                 continue;
             }
 
             groupNames.Add(new WorkBuddyGroupNameSuggestion(
-                item.BindingId.Trim(), item.OriginalName?.Trim() ?? string.Empty, item.SuggestedName.Trim()));
+                item.BindingId?.Trim() ?? string.Empty, item.OriginalName?.Trim() ?? string.Empty, item.SuggestedName.Trim()));
         }
 
         var todos = new List<WorkBuddyInboundTodo>();

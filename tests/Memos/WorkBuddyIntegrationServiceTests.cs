@@ -67,6 +67,7 @@ public sealed class WorkBuddyIntegrationServiceTests : IDisposable
     [Theory]
     [InlineData("""{"groupNames":[{"bindingId":"b1","originalName":"群聊","suggestedName":"甲-乙-丙-丁"}],"todos":[{"todoId":"t1","sessionName":"S","content":"回电","priority":"高","category":"WB"}]}""", 1, 1, 0, false)]
     [InlineData("""{"GroupNames":[{"bindingId":"b1"},{"BindingId":"b2","SuggestedName":"甲-乙"}],"todos":[{"content":"无编号"},null]}""", 1, 0, 3, false)]
+    [InlineData("""{"groupNames":[{"originalName":"群聊","suggestedName":"甲-乙"},{"suggestedName":"丙-丁"}]}""", 1, 0, 1, false)]
     [InlineData("""{ "groupNames": [ """, 0, 0, 0, true)]
     [InlineData(null, 0, 0, 0, false)]
     public void ReadInboundKeepsValidEntriesAndReportsBrokenFiles(string? json, int names, int todos, int warnings, bool failed)
