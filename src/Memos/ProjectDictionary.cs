@@ -40,12 +40,13 @@ public sealed class ProjectDictionary
         // Chip names are trimmed, blank ones are skipped, and duplicates are removed ignoring
         // case, keeping the first spelling.
         var chips = ExtraChips
-            .Concat(extras.Chips.Where(c => !string.IsNullOrWhiteSpace(c)).Select(c => c.Trim()))
+            .Concat((extras.Chips ?? []).Where(c => !string.IsNullOrWhiteSpace(c)).Select(c => c.Trim()))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
         // Merging always starts from this instance's entries, so repeated calls add to them and
         // never replace them.
-        return new ProjectDictionary(Merge(Solutions, extras.Solutions), Merge(Forms, extras.Forms), chips);
+        // A section set to null in the file counts as empty.
+        return new ProjectDictionary(Merge(Solutions, extras.Solutions ?? new()), Merge(Forms, extras.Forms ?? new()), chips);
     }
 
     public static ProjectDictionary Load(string? configDirectory)

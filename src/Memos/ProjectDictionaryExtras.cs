@@ -10,7 +10,8 @@ namespace selvanex.App.Memos;
 public sealed record ProjectDictionaryExtras
 {
     /// <summary>
-    /// Missing sections keep their empty initialisers, so readers never see null here.
+    /// Missing sections keep their empty initialisers; a section set to null in the file is null
+    /// here, and <see cref="ProjectDictionary.WithExtras"/> treats it as empty.
     /// </summary>
     [JsonPropertyName("chips")]
     public List<string> Chips { get; init; } = new();

@@ -22,4 +22,17 @@ public sealed class ProjectHubExportServiceTests : IDisposable
         Assert.Contains("星火&lt;项目&gt;", File.ReadAllText(hub.IndexHtmlPath));
         Assert.Contains("板卡点不亮", File.ReadAllText(hub.MatrixHtmlPath));
     }
+
+    [Theory]
+    [InlineData("""{"chips":null,"forms":{"耳夹耳机":["耳夹"]}}""")]
+    [InlineData("""{"chips":["ATS9999"],"solutions":null}""")]
+    public void DictionaryFileWithNullSectionKeepsTheOtherSections(string json)
+    {
+        Directory.CreateDirectory(_root);
+        File.WriteAllText(Path.Combine(_root, ProjectDictionary.FileName), json);
+
+        var dictionary = ProjectDictionary.Load(_root);
+
+        Assert.Equal(ProjectDictionary.Default.Forms.Count + 1, dictionary.Forms.Count + dictionary.ExtraChips.Count);
+    }
 }
