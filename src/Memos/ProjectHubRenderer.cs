@@ -478,10 +478,10 @@ internal static class ProjectHubRenderer
         "return valid.some(function(d){return(!f||d>=f)&&(!t||d<=t)})}\n" +
         "function bindPeriod(apply){[].forEach.call(document.querySelectorAll('.chip[data-period]'),function(b){b.addEventListener('click',function(){setPeriod(b.getAttribute('data-period'));apply()})});\n" +
         "[from,to].forEach(function(i){['input','change'].forEach(function(e){i.addEventListener(e,function(){[].forEach.call(document.querySelectorAll('.chip[data-period]'),function(x){x.classList.remove('on')});apply()})})})}\n" +
-        "function selected(k){return[].map.call(document.querySelectorAll('.chip[data-kind=\"'+k+'\"].on'),function(x){return x.getAttribute('data-value')})}\n" +
+        "function selected(k){return[].map.call(document.querySelectorAll('.chip[data-kind=\"'+k+'\"].on'),function(x){return x.getAttribute('data-value').toLowerCase()})}\n" +
         "function anyIn(values,chosen){return!chosen.length||values.some(function(v){return chosen.indexOf(v)>=0})}" +
         "var rows=[].slice.call(document.querySelectorAll('tbody tr'));var q=document.getElementById('q');\n" +
-        "function vals(r,a){return(r.getAttribute(a)||'').split('、')}\n" +
+        "function vals(r,a){return(r.getAttribute(a)||'').split('、').map(function(v){return v.trim().toLowerCase()})}\n" +
         "function ok(r,kw){" +
         "if(!inRange([r.getAttribute('data-date')||''])||!anyIn([r.getAttribute('data-date')||''],selected('date')))return false;\n" +
         "var kinds={};[].forEach.call(document.querySelectorAll('.chip[data-kind].on'),function(x){kinds[x.getAttribute('data-kind')]=1});\n" +
@@ -543,8 +543,8 @@ internal static class ProjectHubRenderer
         foreach (var (dimension, _) in FilterGroups)
         {
             // The raw cell text goes into data-d attributes. The script splits it on "、" and
-            // matches each part against chip values built by DistinctValues with the same
-            // separator, so both sides must keep that separator.
+            // matches each trimmed part, ignoring case, against chip values built by DistinctValues
+            // with the same separator, so both sides must keep that separator.
             sb.Append(" data-d").Append(dimension).Append("=\"").Append(Html(cells[dimension])).Append('"');
         }
 
