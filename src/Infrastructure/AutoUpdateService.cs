@@ -203,7 +203,7 @@ public sealed class AutoUpdateService : IDisposable
                     ReadStr(root, "sha256") ?? string.Empty,
                     ReadStr(root, "publishedAt") ?? string.Empty,
                     ReadStr(root, "notes") ?? string.Empty,
-                    root.TryGetProperty("size", out var sz) && sz.TryGetInt64(out var szv) && szv > 0 ? szv : (long?)null);
+                    root.TryGetProperty("size", out var sz) && sz.ValueKind == JsonValueKind.Number && sz.TryGetInt64(out var szv) && szv > 0 ? szv : (long?)null);
                 return (manifest, candidate, string.Empty);
             }
             catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or UriFormatException)

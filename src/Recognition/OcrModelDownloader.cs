@@ -47,7 +47,7 @@ public sealed record OcrModelManifest(int Version, IReadOnlyList<OcrModelManifes
                 throw new FormatException("模型清单根节点必须是对象");
             }
 
-            if (!root.TryGetProperty("version", out var vElem) || !vElem.TryGetInt32(out var version))
+            if (!root.TryGetProperty("version", out var vElem) || vElem.ValueKind != JsonValueKind.Number || !vElem.TryGetInt32(out var version))
             {
                 throw new FormatException("模型清单缺少 version");
             }
@@ -139,7 +139,7 @@ public sealed record OcrModelManifest(int Version, IReadOnlyList<OcrModelManifes
         }
 
         long size = 0;
-        if (node.TryGetProperty("size", out var sizeElem) && sizeElem.TryGetInt64(out var parsedSize))
+        if (node.TryGetProperty("size", out var sizeElem) && sizeElem.ValueKind == JsonValueKind.Number && sizeElem.TryGetInt64(out var parsedSize))
         {
             size = parsedSize;
         }

@@ -39,10 +39,12 @@ public sealed class AutoUpdateServiceTests : IDisposable
         Assert.Equal(rightHash, LocalUpdatePackageFinder.Matches(zip, manifest.Sha256));
     }
 
-    [Fact]
-    public async Task ManifestNotNewerReportsUpToDate()
+    [Theory]
+    [InlineData("""{"version":"0.0.1","sha256":""}""")]
+    [InlineData("""{"version":"0.0.1","sha256":"","size":"1024"}""")]
+    public async Task ManifestNotNewerReportsUpToDate(string manifest)
     {
-        using var server = new LocalServer(true, [], """{"version":"0.0.1","sha256":""}""");
+        using var server = new LocalServer(true, [], manifest);
         var notices = new List<string>();
         var service = new AutoUpdateService(_root, notices.Add, () => { });
 
