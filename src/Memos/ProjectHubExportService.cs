@@ -98,7 +98,8 @@ public sealed class ProjectHubExportService
 
             // Deletion runs before rendering, so a project whose stem changed does not keep files
             // under both its old and new stems. Projects that no longer have records only have
-            // their files removed.
+            // their files removed. A project that had HTML gets it again under its new stem.
+            var hadHtml = oldStems.Where(p => File.Exists(ProjectFile(p.Value, ".html"))).Select(p => p.Key).ToHashSet();
             DeleteStaleProjectFiles(oldStems, state.Stems);
 
             var written = new List<string> { StatePath };
@@ -107,7 +108,7 @@ public sealed class ProjectHubExportService
             {
                 // forceHtml applies only to the saved record's own project. Other affected
                 // projects get HTML only when they have attachments or already have an HTML file.
-                var createdForCurrent = forceHtml && NameEquals(project, normalized.ProjectName);
+                var createdForCurrent = forceHtml && NameEquals(project, normalized.ProjectName) || hadHtml.Contains(project.ToLowerInvariant());
                 var projectFiles = WriteProject(state, project, createdForCurrent);
                 written.AddRange(projectFiles);
                 if (NameEquals(project, normalized.ProjectName))
