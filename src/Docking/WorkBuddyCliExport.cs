@@ -46,7 +46,7 @@ public static class WorkBuddyCliExport
             directory = args[index + 1].Trim().Trim('"');
             // Relative paths are rejected instead of being resolved against the working directory,
             // so output never depends on where the process was started.
-            if (!string.IsNullOrEmpty(directory) && !Path.IsPathRooted(directory))
+            if (!string.IsNullOrEmpty(directory) && !Path.IsPathFullyQualified(directory))
             {
                 error = "导出目录必须是绝对路径：" + directory;
                 return false;

@@ -118,7 +118,7 @@ namespace selvanex.App.Memos
                 // right after ClearAttachments or a fresh install.
                 EnsureCreated();
                 // The path is quoted so folders with spaces reach explorer as one argument.
-                Process.Start(new ProcessStartInfo("explorer.exe", $"\"{directory}\"") { UseShellExecute = true });
+                Process.Start(new ProcessStartInfo("explorer.exe", $"\"{directory}\"") { UseShellExecute = true })?.Dispose();
                 return null;
             }
             catch (Exception ex) when (ex is Win32Exception or InvalidOperationException or IOException or UnauthorizedAccessException)

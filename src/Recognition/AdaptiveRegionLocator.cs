@@ -233,7 +233,9 @@ public class AdaptiveRegionLocator
             bool betterRight = preferRightmost ? score >= best - 1.5 : score > best;
             if (!betterRight) continue;
 
-            best = score;
+            // The reference stays the best score seen, so a run of slowly weakening columns
+            // cannot drift the choice far below it.
+            best = Math.Max(best, score);
             bestX = x;
         }
 

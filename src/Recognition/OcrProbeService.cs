@@ -141,7 +141,8 @@ public sealed class LocalOcrProbeService : IOcrProbeService
         // unnormalized.
         if (strip.Count <= 0) return anchor.Text;
 
-        return OcrTextNormalizer.Normalize(string.Concat(strip));
+        // Fragments are joined with a space; the normalizer drops it again next to CJK text.
+        return OcrTextNormalizer.Normalize(string.Join(" ", strip));
     }
 
     private OcrChatResult Recognize(System.Drawing.Bitmap bitmap, bool isTitle)

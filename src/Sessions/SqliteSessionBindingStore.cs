@@ -86,6 +86,8 @@ public sealed class SqliteSessionBindingStore : ISessionBindingStore
     public SessionBinding Rename(string id, string newDisplayName)
     {
         string name = RequireName(newDisplayName);
+        // A dashed Guid finds the binding as GetById does, and the stored id is used from here on.
+        id = GetById(id)?.Id ?? id;
         SessionBinding? conflict = FindByName(name);
         // Renaming to a name held by the same binding (for example a case change) is allowed; only
         // another binding's name is rejected.

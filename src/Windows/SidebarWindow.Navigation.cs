@@ -150,8 +150,10 @@ public partial class SidebarWindow
 
     private async Task RunDrawerActionAsync(Button button, Func<Task<string>> action)
     {
-        // The button is disabled while the action runs so it cannot start twice, and re-enabled in
-        // finally.
+        // The button is disabled while the action runs, and no other drawer action starts (Enter in
+        // the name box included) until it ends; both are reset in finally.
+        if (_drawerActionRunning) return;
+        _drawerActionRunning = true;
         button.IsEnabled = false;
         try { ShowDrawerStatus(await action()); }
         catch (Exception ex) when (IsRecoverable(ex))
@@ -161,6 +163,7 @@ public partial class SidebarWindow
         }
         finally
         {
+            _drawerActionRunning = false;
             button.IsEnabled = true;
             // Refreshed on every exit, because binding changes the header, hint card and drawer.
             RefreshHeaderAndPanels();

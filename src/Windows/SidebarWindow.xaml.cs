@@ -66,6 +66,8 @@ public partial class SidebarWindow : Window
     private TodoItemViewModel _archiveTarget;
     private SidebarPanel _panel;
     private bool _drawerOpen;
+    /// <summary>True while a recognition drawer action runs, so a second one cannot start.</summary>
+    private bool _drawerActionRunning;
     private SettingsPanelView _settingsView;
     private DiagnosticsPanelView _diagnosticsView;
     /// <summary>
