@@ -99,7 +99,8 @@ public sealed class ProjectHubExportService
             // Deletion runs before rendering, so a project whose stem changed does not keep files
             // under both its old and new stems. Projects that no longer have records only have
             // their files removed. A project that had HTML gets it again under its new stem.
-            var hadHtml = oldStems.Where(p => File.Exists(ProjectFile(p.Value, ".html"))).Select(p => p.Key).ToHashSet();
+            var hadHtml = oldStems.Where(p => state.Stems.GetValueOrDefault(p.Key) != p.Value && File.Exists(ProjectFile(p.Value, ".html")))
+                .Select(p => p.Key).ToHashSet();
             DeleteStaleProjectFiles(oldStems, state.Stems);
 
             var written = new List<string> { StatePath };
