@@ -1,6 +1,8 @@
 using System.Globalization;
 using System.IO;
 using System.Text;
+using Microsoft.Data.Sqlite;
+using selvanex.App.Infrastructure;
 
 namespace selvanex.App.Memos;
 
@@ -12,7 +14,7 @@ public sealed record AgentWorkspaceExportResult(
     int RecordCount);
 
 /// <summary>
-/// 把 SideMemo 里的备忘/待办/项目七维记录导出为 agent 可读的工作区文件（问题 185）。
+/// 把 SideMemo 里的备忘/待办/项目七维记录导出为 agent 可读的工作区文件。
 ///
 /// 契约与约束（落实师傅"不强加任何结构，用 agent 自己的 skill 去整理"这句话）：
 ///
@@ -55,7 +57,7 @@ public sealed class AgentWorkspaceExportService
 
     /// <summary>
     /// 收集全部会话的备忘：会话自己的备忘在前，其下挂的待办（未完成）紧跟其后——
-    /// 备忘本是用户写给"以后的自己"（师傅 185-10 的定位），一起给 agent 才
+    /// 备忘本是用户写给"以后的自己"，一起给 agent 才
     /// 完整。只读取，且单个会话读取失败不影响其他会话。
     /// </summary>
     public static IReadOnlyList<AgentSessionMemos> CollectMemos(IEnumerable<GroupNamingSource> sources)
@@ -89,12 +91,12 @@ public sealed class AgentWorkspaceExportService
                 }
                 catch (Exception exception) when (
                     exception is InvalidOperationException
-                    or Microsoft.Data.Sqlite.SqliteException
+                    or SqliteException
                     or IOException)
                 {
                     // Only the exception type name is logged, not the message, which may contain
                     // memo text or paths.
-                    selvanex.App.Infrastructure.WindowDiagnosticLogger.Instance.Warn(
+                    WindowDiagnosticLogger.Instance.Warn(
                         "读取会话备忘失败，已跳过：" + exception.GetType().Name);
                 }
             }
@@ -169,7 +171,7 @@ public sealed class AgentWorkspaceExportService
 
     /// <summary>
     /// 计算落盘后的 todo.txt 全文。块存在则原地整块替换；块不存在则追加为独立段落；
-    /// 标记不成对或重复时拒绝写入（问题 185-2：未成功操作前绝不改写文件）。
+    /// 标记不成对或重复时拒绝写入（未成功操作前绝不改写文件）。
     /// pending 已由调用方转为只含未完成项（完成从不回写）。
     /// </summary>
     public static string ComposeTodoFile(string? existing, IReadOnlyList<FinalTodoSnapshot> pending, DateTimeOffset now)

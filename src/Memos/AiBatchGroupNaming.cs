@@ -8,14 +8,14 @@ public sealed record AiBatchResult(
     string? Error);
 
 /// <summary>
-/// 批量 AI 改名的纯逻辑（04-device-switch-defense §十三）：把待改名的会话交给 AI 客户端，
+/// 批量 AI 改名的纯逻辑：把待改名的会话交给 AI 客户端，
 /// 把回复的名字写回表格里的建议列。发请求本身只在客户端层，
 /// 这一层只负责"挑什么发、怎么写回、怎么处理 WorkBuddy 建议的配对失败"，
 /// 所以可以在不发起任何网络请求的情况下直接单测。
 /// </summary>
 public sealed class AiBatchGroupNamingService
 {
-    /// <summary>"一次最多几条"（04 §十三）：30 行一批，再多就分批，实际分批由调用方决定。</summary>
+    /// <summary>"一次最多几条"：30 行一批，再多就分批，实际分批由调用方决定。</summary>
     public const int MaxAiBatchSize = 30;
 
     private readonly GroupNameSynthesizer _synthesizer;
@@ -23,7 +23,7 @@ public sealed class AiBatchGroupNamingService
 
     public AiBatchGroupNamingService(GroupNameSynthesizer? synthesizer = null, IAiNamingClient? client = null)
     {
-        _synthesizer = synthesizer ?? new GroupNameSynthesizer(null);
+        _synthesizer = synthesizer ?? new GroupNameSynthesizer();
         _client = client;
     }
 
@@ -59,11 +59,11 @@ public sealed class AiBatchGroupNamingService
             {
                 continue;
             }
-            var deep = row.Assessment.Issues.Contains(GroupNamingIssue.GenericName)
+            var nameIsNoise = row.Assessment.Issues.Contains(GroupNamingIssue.GenericName)
                 || row.Assessment.Issues.Contains(GroupNamingIssue.MemberListName);
             // Ids are 1-based row positions in this rows list; ApplyAiAsync maps them back with id
             // - 1, so the same list order must be passed to both calls.
-            items.Add(new AiNamingItem(index + 1, row.CurrentName, row.Fields, deep));
+            items.Add(new AiNamingItem(index + 1, row.CurrentName, row.Fields, nameIsNoise));
         }
         return items.Count == 0
             ? null
@@ -118,7 +118,7 @@ public sealed class AiBatchGroupNamingService
     }
 
     /// <summary>
-    /// WorkBuddy 候选名单的配对（04 §十一：宁可不配也不能张冠李戴）：优先按 BindingId
+    /// WorkBuddy 候选名单的配对（宁可不配也不能张冠李戴）：优先按 BindingId
     /// 配对；没有或对不上时退到原群名，而且**必须唯一命中**一行才写入——原群名在表格里
     /// 能匹配到 0 行或 2 行以上（同名群）都跳过并写一条明细提示。
     /// </summary>

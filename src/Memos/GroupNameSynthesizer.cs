@@ -76,14 +76,14 @@ public sealed partial class GroupNameSynthesizer
         if (assessment.IsCompliant)
         {
             var segments = Engine.SplitParts(name);
-            var slots = GroupNamingFields.Empty;
+            var fields = GroupNamingFields.Empty;
             // Values are assigned by position. Extra segments beyond the template are ignored, and
             // if there are fewer segments, later slots stay empty.
             for (var i = 0; i < template.Slots.Count && i < segments.Count; i++)
             {
-                slots = slots.With(template.Slots[i], segments[i]);
+                fields = fields.With(template.Slots[i], segments[i]);
             }
-            return slots;
+            return fields;
         }
 
         var dict = Engine.Dictionary;
@@ -98,7 +98,7 @@ public sealed partial class GroupNameSynthesizer
         // or member-list names.
         if (form.Length == 0 && !skipForm)
         {
-            form = ProjectFromName(draft.ProjectName, dict);
+            form = FormFromProjectName(draft.ProjectName, dict);
         }
 
         // 先在群名里找主题短语（见 TopicPhrasePattern）。
@@ -175,7 +175,7 @@ public sealed partial class GroupNameSynthesizer
 
         // 先剥掉已识别的芯片型号/形态词，免得它们粘进短语里。
         var extracted = ProjectStructuredExtractor.Extract(text, memoContent: null, knownProjects: null, dict);
-        foreach (var chip in extracted.ChipModel.Split("、", StringSplitOptions.RemoveEmptyEntries))
+        foreach (var chip in extracted.ChipModel.Split(ProjectStructuredExtractor.ListSeparator, StringSplitOptions.RemoveEmptyEntries))
         {
             // Each removed term becomes a space, not nothing. Otherwise the text on either side
             // could join and form a false topic phrase.
@@ -195,11 +195,11 @@ public sealed partial class GroupNameSynthesizer
             {
                 // 剥掉开头的命令词/口水词，剥完后整个短语仍完整匹配才采纳。
                 var stripped = LeadingFillerPattern().Replace(match.Value, string.Empty);
-                var m2 = TopicPhrasePattern().Match(stripped);
+                var strippedMatch = TopicPhrasePattern().Match(stripped);
                 // After the filler prefix is stripped, the remainder must still match the pattern
                 // exactly. A match that only covered the prefix plus a short tail would leave
                 // fewer than two leading characters and gets dropped.
-                if (m2 is not null && m2.Success && m2.Value == stripped)
+                if (strippedMatch.Success && strippedMatch.Value == stripped)
                 {
                     results.Add(stripped);
                 }
@@ -219,12 +219,12 @@ public sealed partial class GroupNameSynthesizer
             .FirstOrDefault() ?? string.Empty;
 
     /// <summary>把抽取出的项目名当形态用：过长、为空、未分类，或其中含芯片型号、主题短语、方案时不用。</summary>
-    private static string ProjectFromName(string projectName, ProjectDictionary dict)
+    private static string FormFromProjectName(string projectName, ProjectDictionary dict)
     {
         var name = projectName.Trim();
         // Name lengths from 1 to MaxSegmentLength are accepted; empty or longer names are
         // rejected.
-        if (name.Length is > MaxSegmentLength or 0 || name == "未分类项目")
+        if (name.Length is > MaxSegmentLength or 0 || name == ProjectStructuredExtractor.DefaultProjectName)
         {
             return string.Empty;
         }
@@ -252,7 +252,7 @@ public sealed partial class GroupNameSynthesizer
         return index >= 0 ? name.Substring(index, chip.Length) : chip;
     }
     private static string First(string joined)
-        => joined.Split("、", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).FirstOrDefault() ?? string.Empty;
+        => joined.Split(ProjectStructuredExtractor.ListSeparator, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).FirstOrDefault() ?? string.Empty;
 
     /// <summary>槽位内容的清洗：压成单行、去掉模板分隔符，截断到合理长度。</summary>
     private static string CleanSegment(string value, GroupNamingTemplate template)

@@ -1,3 +1,5 @@
+using selvanex.App.Infrastructure;
+
 namespace selvanex.App.Memos;
 
 /// <summary>
@@ -55,7 +57,7 @@ public sealed class LocalAttachmentStore : IAttachmentStore
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            Infrastructure.WindowDiagnosticLogger.Instance.Warn($"删除附件失败：{ex.Message}");
+            WindowDiagnosticLogger.Instance.Warn($"删除附件失败：{ex.Message}");
         }
     }
 

@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace selvanex.App.Memos;
 
 /// <summary>
-/// <c>project_dictionary.json</c> 里除 <c>entries</c> 以外的扩展段。
+/// <c>project-dictionary.json</c> 里的扩展段。
 /// 字段全部可选，缺失时保持为空集合。
 /// </summary>
 public sealed record ProjectDictionaryExtras

@@ -72,7 +72,7 @@ public sealed class ProjectHubExportService
             // compared with the new stems to find files to delete and projects to re-render.
             var oldStems = new Dictionary<string, string>(state.Stems);
 
-            // 1) 权威存储：新增或覆盖（即视同续记/更正）
+            // 权威存储：新增或覆盖（即视同续记/更正）
             var existingIndex = state.Records.FindIndex(r => string.Equals(r.RecordId, normalized.RecordId, StringComparison.Ordinal));
             // A correction can move a record to another project. The old project then needs
             // re-rendering, or it is deleted if it has no records left.
@@ -85,7 +85,7 @@ public sealed class ProjectHubExportService
             // authoritative data already holds the record, and the next upsert rebuilds the views.
             WriteAtomic(StatePath, JsonSerializer.Serialize(state, JsonOptions), Utf8NoBom);
 
-            // 2) 受影响项目：旧归属项目与新归属项目必须同步重渲染，全局矩阵始终重建
+            // 受影响项目：旧归属项目与新归属项目必须同步重渲染，全局矩阵始终重建
             var affected = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { normalized.ProjectName };
             if (oldProjectName is not null) affected.Add(oldProjectName);
 
@@ -109,8 +109,8 @@ public sealed class ProjectHubExportService
             {
                 // forceHtml applies only to the saved record's own project. Other affected
                 // projects get HTML only when they have attachments or already have an HTML file.
-                var createdForCurrent = forceHtml && NameEquals(project, normalized.ProjectName) || hadHtml.Contains(project.ToLowerInvariant());
-                var projectFiles = WriteProject(state, project, createdForCurrent);
+                var forceProjectHtml = forceHtml && NameEquals(project, normalized.ProjectName) || hadHtml.Contains(project.ToLowerInvariant());
+                var projectFiles = WriteProject(state, project, forceProjectHtml);
                 written.AddRange(projectFiles);
                 if (NameEquals(project, normalized.ProjectName))
                     htmlPath = projectFiles.FirstOrDefault(p => p.EndsWith(".html", StringComparison.OrdinalIgnoreCase));
@@ -120,8 +120,8 @@ public sealed class ProjectHubExportService
             // each project's .html exists on disk at that moment.
             written.AddRange(WriteGlobalFiles(state));
 
-            var memberCount = state.Records.Count(r => NameEquals(r.ProjectName, normalized.ProjectName));
-            return new ProjectUpsertResult(DisplayNameFor(state, normalized.ProjectName) ?? normalized.ProjectName, existingIndex < 0, memberCount, state.Records.Count, written, htmlPath);
+            var projectRecordCount = state.Records.Count(r => NameEquals(r.ProjectName, normalized.ProjectName));
+            return new ProjectUpsertResult(DisplayNameFor(state, normalized.ProjectName) ?? normalized.ProjectName, existingIndex < 0, projectRecordCount, state.Records.Count, written, htmlPath);
         }
     }
 
@@ -145,7 +145,7 @@ public sealed class ProjectHubExportService
         return record with
         {
             RecordId = record.RecordId.Trim(),
-            ProjectName = projectName.Length == 0 ? "未分类项目" : projectName,
+            ProjectName = projectName.Length == 0 ? ProjectStructuredExtractor.DefaultProjectName : projectName,
             IssueOrTask = issue,
             OwnerOrStakeholders = MemoExportRenderer.SingleLine(record.OwnerOrStakeholders),
             ChipModel = MemoExportRenderer.SingleLine(record.ChipModel),
@@ -241,8 +241,7 @@ public sealed class ProjectHubExportService
         // sit in.
         var bases = records.Select(r => r.ProjectName).Distinct(StringComparer.OrdinalIgnoreCase)
             .OrderBy(n => n, StringComparer.Ordinal)
-            .ToList()
-            .ToDictionary(n => n.ToLowerInvariant(), n => MemoExportRenderer.SafeFileName(n, "未分类项目", 60));
+            .ToDictionary(n => n.ToLowerInvariant(), n => MemoExportRenderer.SafeFileName(n, ProjectStructuredExtractor.DefaultProjectName, 60));
 
         // Counts each safe name case-insensitively. Two project names that differ in more than
         // case can still sanitize to the same base, so any base used more than once is suffixed
@@ -297,16 +296,15 @@ public sealed class ProjectHubExportService
         var canonicalName = matching.OrderBy(r => r.UpdatedAtUtc).Last().ProjectName;
 
         var generated = _clock();
-        Func<MemoAttachment, string?> resolveAttachment = SafeResolve;
-        var docURI = ProjectFile(stem, ".html");
+        var htmlPath = ProjectFile(stem, ".html");
         // Once HTML exists it keeps being regenerated. This keeps links from the matrix and index
         // valid after attachments are removed.
-        var shouldKeepHtml = forceHtml || matching.Any(r => r.Attachments.Count > 0) || File.Exists(docURI);
+        var shouldKeepHtml = forceHtml || matching.Any(r => r.Attachments.Count > 0) || File.Exists(htmlPath);
         var written = new List<string>();
 
         var mdPath = ProjectFile(stem, ".md");
         WriteAtomic(mdPath, ProjectHubRenderer.ProjectMarkdown(canonicalName, matching, generated,
-            shouldKeepHtml ? stem + ".html" : null, resolveAttachment, ProjectsDirectory), Utf8NoBom);
+            shouldKeepHtml ? stem + ".html" : null, SafeResolve, ProjectsDirectory), Utf8NoBom);
         written.Add(mdPath);
 
         var csvPath = ProjectFile(stem, "_records.csv");
@@ -316,8 +314,8 @@ public sealed class ProjectHubExportService
 
         if (shouldKeepHtml)
         {
-            WriteAtomic(docURI, ProjectHubRenderer.ProjectHtml(canonicalName, matching, generated, resolveAttachment), Utf8NoBom);
-            written.Add(docURI);
+            WriteAtomic(htmlPath, ProjectHubRenderer.ProjectHtml(canonicalName, matching, generated, SafeResolve), Utf8NoBom);
+            written.Add(htmlPath);
         }
         return written;
     }

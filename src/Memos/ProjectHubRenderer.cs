@@ -59,14 +59,14 @@ internal static class ProjectHubRenderer
 
     /// <summary>值按全角顿号“、”切分，忽略大小写去重。</summary>
     internal static List<string> DistinctValues(IEnumerable<string> fields)
-        => fields.SelectMany(f => (f ?? string.Empty).Split("、", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        => fields.SelectMany(f => (f ?? string.Empty).Split(ProjectStructuredExtractor.ListSeparator, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
             .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 
     /// <summary>
     /// The joined values keep first-seen order, and a later duplicate differing only in case is
     /// dropped.
     /// </summary>
-    private static string JoinValues(IEnumerable<string> fields) => string.Join("、", DistinctValues(fields));
+    private static string JoinValues(IEnumerable<string> fields) => string.Join(ProjectStructuredExtractor.ListSeparator, DistinctValues(fields));
 
     /// <summary>生成项目档案 Markdown；<paramref name="resolve"/> 返回图片路径（不存在时为 null），
     /// 图片引用写为相对 <paramref name="outputDirectory"/> 的路径。</summary>

@@ -20,11 +20,10 @@ public static partial class ProjectStructuredExtractor
     {
         var dict = dictionary ?? ProjectDictionary.Default;
         var session = MemoExportRenderer.SingleLine(sessionName);
-        var content = memoContent;
 
         // The fallback year is passed to header parsing, and when no year is supplied it defaults
         // to the current year.
-        var parsed = ParseContent(content, fallbackYear ?? DateTime.Now.Year);
+        var parsed = ParseContent(memoContent, fallbackYear ?? DateTime.Now.Year);
         var body = string.Join("\n", parsed.BodyLines);
         // The session name is prepended so chips, solutions and forms named only in the session
         // name are still found.

@@ -51,7 +51,7 @@ public sealed class SqliteCurrentMemoStore : ICurrentMemoStore
                 updated_at = excluded.updated_at
             """,
             ("$scope", scopeKey), ("$app", Scope.AppId), ("$account", Scope.AccountScope),
-            ("$content", content ?? string.Empty), ("$attachments", AttachmentJson.Serialize(attachments.ToArray())),
+            ("$content", content ?? string.Empty), ("$attachments", AttachmentJson.Serialize(attachments)),
             ("$now", SqliteDatabase.Timestamp()));
         _logger?.Log(nameof(SaveMemo), $"scope={scopeKey} length={content?.Length ?? 0} images={attachments.Count}");
     }
@@ -116,7 +116,7 @@ public sealed class SqliteCurrentMemoStore : ICurrentMemoStore
              WHERE id = $id AND completed_at IS NULL
             """,
             ("$content", content ?? string.Empty),
-            ("$attachments", AttachmentJson.Serialize(attachments.ToArray())),
+            ("$attachments", AttachmentJson.Serialize(attachments)),
             ("$now", SqliteDatabase.Timestamp()),
             ("$id", todoId));
         _logger?.Log(nameof(UpdateTodo), $"id={todoId} length={content?.Length ?? 0} images={attachments.Count} rows={rows}");
@@ -166,7 +166,7 @@ public sealed class SqliteCurrentMemoStore : ICurrentMemoStore
             """,
             ("$id", archive.Id), ("$app", Scope.AppId), ("$account", Scope.AccountScope),
             ("$scope", archive.ScopeKey), ("$content", archive.Content),
-            ("$attachments", AttachmentJson.Serialize(archive.Attachments.ToArray())),
+            ("$attachments", AttachmentJson.Serialize(archive.Attachments)),
             ("$at", SqliteDatabase.Timestamp(archive.ArchivedAt)));
         // Any archive that takes both text and images, or one that leaves nothing behind, marks
         // the task completed instead of deleting it. A text-only or images-only archive of a task
@@ -186,7 +186,7 @@ public sealed class SqliteCurrentMemoStore : ICurrentMemoStore
                  WHERE id = $id
                 """,
                 ("$content", remainingContent),
-                ("$attachments", AttachmentJson.Serialize(remainingAttachments.ToArray())),
+                ("$attachments", AttachmentJson.Serialize(remainingAttachments)),
                 ("$at", SqliteDatabase.Timestamp(archive.ArchivedAt)), ("$id", todoId));
         }
         transaction.Commit();

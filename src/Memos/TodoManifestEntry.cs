@@ -17,7 +17,7 @@ internal sealed record TodoManifestEntry(
     List<MemoAttachment> Attachments,
     DateTimeOffset AddedAt,
     DateTimeOffset UpdatedAt,
-    string Priority = "P1",
+    string Priority = TodoMetadata.DefaultPriority,
     string Sender = "",
     string MessageDate = "",
     string Assignee = "",

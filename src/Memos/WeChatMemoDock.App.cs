@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using selvanex.App.Infrastructure;
 
 namespace selvanex.App.Memos
 {
@@ -83,7 +84,7 @@ namespace selvanex.App.Memos
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
-                Infrastructure.WindowDiagnosticLogger.Instance.Warn($"迁移旧版数据目录失败：{ex.Message}");
+                WindowDiagnosticLogger.Instance.Warn($"迁移旧版数据目录失败：{ex.Message}");
             }
         }
 
@@ -143,7 +144,7 @@ namespace selvanex.App.Memos
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 {
-                    Infrastructure.WindowDiagnosticLogger.Instance.Warn($"清理附件失败：{ex.Message}");
+                    WindowDiagnosticLogger.Instance.Warn($"清理附件失败：{ex.Message}");
                 }
             }
         }
