@@ -42,11 +42,11 @@ public sealed partial class MemoAssociationMatcher
                 continue;
             }
 
-            IReadOnlyList<Feature> observations = ExtractFeatures(memo.Content);
+            IReadOnlyList<Feature> features = ExtractFeatures(memo.Content);
             AssociationHit? best = null;
             foreach (ObservedChatMessage message in messages)
             {
-                (int score, IReadOnlyList<string> evidence) = Score(message.Text, memo.Content, observations);
+                (int score, IReadOnlyList<string> evidence) = Score(message.Text, memo.Content, features);
                 // Keeps only the single highest-scoring message per memo. On a tie the earlier
                 // message wins, because a score must strictly exceed the current best.
                 if (score <= 0 || (best is not null && score <= best.Score))
@@ -129,14 +129,14 @@ public sealed partial class MemoAssociationMatcher
 
     private IReadOnlyList<Feature> ExtractFeatures(string content)
     {
-        HashSet<string> features = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        HashSet<string> seenTexts = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         List<Feature> result = new List<Feature>();
 
         void Add(string text, FeatureKind kind)
         {
             // Duplicate features, compared ignoring case, and blacklisted text are dropped, so
             // each distinct feature scores at most once per message.
-            if (_blacklist.IsBlocked(text) || !features.Add(text))
+            if (_blacklist.IsBlocked(text) || !seenTexts.Add(text))
                 return;
             result.Add(new Feature(text, kind));
         }

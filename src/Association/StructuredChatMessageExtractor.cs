@@ -285,7 +285,7 @@ public static partial class StructuredChatMessageExtractor
         var bracketHeader = DatedHeaderLinePattern().Match(line);
         // If the line is a bracketed header from the bound party, its body is tested as the
         // possible nickname.
-        if (bracketHeader is not null && bracketHeader.Success)
+        if (bracketHeader.Success)
         {
             if (!IsRedundantSender(bracketHeader.Groups["who"].Value, boundSessionName))
                 return null;
@@ -592,10 +592,10 @@ public static partial class StructuredChatMessageExtractor
             var previousIndex = PreviousNonBlankIndex(lines, i - 1);
             var nextIndex = NextNonBlankIndex(lines, i + 1);
             var senderBefore = previousIndex >= 0 && lines[previousIndex].Kind == LineKind.SenderOnly;
-            var senderAfter = nextIndex >= 0;
+            var hasFollowingLine = nextIndex >= 0;
             // A timestamp stays when a sender line comes before it, or when more lines follow and
             // it either leads the text or has a date, seconds or day word.
-            if (senderBefore || (senderAfter && (previousIndex < 0 || IsStrongTimestamp(lines[i].Time))))
+            if (senderBefore || (hasFollowingLine && (previousIndex < 0 || IsStrongTimestamp(lines[i].Time))))
                 continue;
 
             lines[i] = lines[i] with { Kind = LineKind.Content };

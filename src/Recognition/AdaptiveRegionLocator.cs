@@ -57,11 +57,11 @@ public class AdaptiveRegionLocator
                 null, true);
         }
 
-        int pane = dividerX.Value;
-        int titleX = pane + 2;
-        int titleW = Math.Max(80, Math.Min(window.Width - pane - 18, Scale(480, scale)));
+        int divider = dividerX.Value;
+        int titleX = divider + 2;
+        int titleW = Math.Max(80, Math.Min(window.Width - divider - 18, Scale(480, scale)));
         // Clipped to the image so a wide title box never extends past the right or bottom edge.
-        Rectangle detected = Rectangle.Intersect(
+        Rectangle detectedTitle = Rectangle.Intersect(
             new Rectangle(titleX, titleTop, titleW, titleHeight),
             new Rectangle(Point.Empty, size));
 
@@ -70,18 +70,18 @@ public class AdaptiveRegionLocator
         int messageTop = titleTop + titleHeight + 8;
         Rectangle detectedMessage = Rectangle.Intersect(
             new Rectangle(
-                pane + 8,
+                divider + 8,
                 messageTop,
-                Math.Max(120, window.Width - pane - 16),
+                Math.Max(120, window.Width - divider - 16),
                 Math.Max(100, window.Height - messageTop - Scale(110, scale))),
             new Rectangle(Point.Empty, size));
 
         // User-set regions always win; detected ones are used only if wide or tall enough to hold
         // text.
         return new LocatedRegions(
-            userTitle?.ToPixelRectangle(size) ?? (detected.Width > 20 ? detected : defaultTitle),
+            userTitle?.ToPixelRectangle(size) ?? (detectedTitle.Width > 20 ? detectedTitle : defaultTitle),
             userMessage?.ToPixelRectangle(size) ?? (detectedMessage.Height > 40 ? detectedMessage : defaultMessage),
-            pane, false);
+            divider, false);
     }
 
     public static int? FindDividerX(GrayImage image, bool preferRightmost = false, int titleTop = 28)
@@ -93,17 +93,17 @@ public class AdaptiveRegionLocator
 
         // 更受限的搜索范围：只要在较窄区域内寻找，确保往左只微调而不会进入聊天或者左侧边缘
         double maxRatio = preferRightmost ? DividerMaxRatio : 0.45;
-        int xMin = Math.Max(3, (int)(width * DividerMinRatio));
+        int xMin = Math.Max(NeighborOffset, (int)(width * DividerMinRatio));
         // Keeps at least 3 px from both edges, so reading x plus or minus NeighborOffset and x
         // plus or minus 2 stays inside the image.
-        int xMax = Math.Min(width - 3 - 1, (int)(width * maxRatio));
+        int xMax = Math.Min(width - NeighborOffset - 1, (int)(width * maxRatio));
 
         // 扫描区垂直范围稍微收窄，避开上下边缘可能有的阴影
         int yMin = (int)(height * 0.08);
         int yMax = (int)(height * 0.95);
         // Rows are sampled every 2 px, so this is roughly the sample count per column and
         // uniformRatio is close to the share of pixels within 2 levels of the mode.
-        int sampleStep = Math.Max(1, (yMax - yMin) / 2);
+        int sampleCount = Math.Max(1, (yMax - yMin) / 2);
 
         int[] mode = new int[width];
         double[] uniformRatio = new double[width];
@@ -127,12 +127,12 @@ public class AdaptiveRegionLocator
             }
 
             int similar = 0;
-            int from = Math.Max(0, modeValue - 2);
-            int to = Math.Min(255, modeValue + 2);
+            int from = Math.Max(0, modeValue - GrayTolerance);
+            int to = Math.Min(255, modeValue + GrayTolerance);
             for (int v = from; v <= to; v++) similar += histogram[v];
 
             mode[x] = modeValue;
-            uniformRatio[x] = (double)similar / sampleStep;
+            uniformRatio[x] = (double)similar / sampleCount;
         }
 
         List<(int Start, int End)> candidates = [];

@@ -1,4 +1,5 @@
 using System.Drawing;
+using selvanex.App.Memos;
 
 namespace selvanex.App.Recognition;
 
@@ -64,14 +65,14 @@ public sealed record CaptureRegionSettings(double Left, double Top, double Width
     /// </summary>
     public static CaptureRegionSettings DefaultTitle(string appId)
     {
-        return string.Equals(appId, selvanex.App.Memos.AppScope.WeWorkDefault.AppId, StringComparison.OrdinalIgnoreCase)
+        return string.Equals(appId, AppScope.WeWorkDefault.AppId, StringComparison.OrdinalIgnoreCase)
             ? new CaptureRegionSettings(30.0 / 100.0, 3.0 / 100.0, 46.0 / 100.0, 6.5 / 100.0)
             : new CaptureRegionSettings(27.0 / 100.0, 0.038, 40.0 / 100.0, 6.5 / 100.0);
     }
 
     public static CaptureRegionSettings DefaultMessage(string appId)
     {
-        return string.Equals(appId, selvanex.App.Memos.AppScope.WeWorkDefault.AppId, StringComparison.OrdinalIgnoreCase)
+        return string.Equals(appId, AppScope.WeWorkDefault.AppId, StringComparison.OrdinalIgnoreCase)
             ? new CaptureRegionSettings(32.0 / 100.0, 12.0 / 100.0, 66.0 / 100.0, 68.0 / 100.0)
             : new CaptureRegionSettings(32.0 / 100.0, 10.0 / 100.0, 66.0 / 100.0, 70.0 / 100.0);
     }

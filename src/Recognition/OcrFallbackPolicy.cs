@@ -114,7 +114,7 @@ public static class OcrFallbackPolicy
             return engine.ProbeTitle(bitmap);
         }
         catch (Exception ex) when (ex is InvalidOperationException
-                                   or System.IO.IOException
+                                   or IOException
                                    or OutOfMemoryException
                                    or ArgumentException
                                    or NotSupportedException)
@@ -132,7 +132,7 @@ public static class OcrFallbackPolicy
             return engine.ProbeChat(bitmap);
         }
         catch (Exception ex) when (ex is InvalidOperationException
-                                   or System.IO.IOException
+                                   or IOException
                                    or OutOfMemoryException
                                    or ArgumentException
                                    or NotSupportedException)

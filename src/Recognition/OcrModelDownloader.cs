@@ -47,7 +47,7 @@ public sealed record OcrModelManifest(int Version, IReadOnlyList<OcrModelManifes
                 throw new FormatException("模型清单根节点必须是对象");
             }
 
-            if (!root.TryGetProperty("version", out var vElem) || vElem.ValueKind != JsonValueKind.Number || !vElem.TryGetInt32(out var version))
+            if (!root.TryGetProperty("version", out var versionElem) || versionElem.ValueKind != JsonValueKind.Number || !versionElem.TryGetInt32(out var version))
             {
                 throw new FormatException("模型清单缺少 version");
             }

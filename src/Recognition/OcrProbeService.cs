@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 using System.Linq;
 using System.Text.RegularExpressions;
 using selvanex.App.Infrastructure;
-using Buffer = System.Buffer;
 
 namespace selvanex.App.Recognition;
 

@@ -74,8 +74,8 @@ public static class PixPinOcrBridgeService
         TimeSpan pollInterval,
         CancellationToken cancellationToken)
     {
-        var elapsed = Stopwatch.StartNew();
-        while (elapsed.Elapsed < timeout)
+        var stopwatch = Stopwatch.StartNew();
+        while (stopwatch.Elapsed < timeout)
         {
             try
             {

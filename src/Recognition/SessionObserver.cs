@@ -1,5 +1,3 @@
-using selvanex.App.Sessions;
-
 namespace selvanex.App.Recognition;
 
 /// <summary>

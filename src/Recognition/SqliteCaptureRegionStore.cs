@@ -1,5 +1,4 @@
 using System;
-using System.Data.Common;
 using selvanex.App.Memos;
 
 namespace selvanex.App.Recognition;
@@ -20,7 +19,7 @@ public sealed class SqliteCaptureRegionStore : ICaptureRegionStore
     /// Region settings are keyed by app, profile and region kind; a missing row yields null so
     /// callers fall back to their own default region.
     /// </summary>
-    public CaptureRegionSettings? Load(string appId, string regionKind, string profileKey = "default")
+    public CaptureRegionSettings? Load(string appId, string regionKind, string profileKey = CaptureProfileKey.Default)
     {
         var rows = _database.Query(
             """
@@ -42,7 +41,7 @@ public sealed class SqliteCaptureRegionStore : ICaptureRegionStore
         return rows.Count == 0 ? null : CaptureRegionLimits.Clamp(rows[0]);
     }
 
-    public void Save(string appId, string regionKind, CaptureRegionSettings settings, string profileKey = "default")
+    public void Save(string appId, string regionKind, CaptureRegionSettings settings, string profileKey = CaptureProfileKey.Default)
     {
         // Clamping before the write keeps the table within the same limits that Load enforces.
         var clamped = CaptureRegionLimits.Clamp(settings);
@@ -66,7 +65,7 @@ public sealed class SqliteCaptureRegionStore : ICaptureRegionStore
     /// <summary>
     /// Deleting the row makes Load return null, which is what "reset" means here.
     /// </summary>
-    public void Reset(string appId, string regionKind, string profileKey = "default")
+    public void Reset(string appId, string regionKind, string profileKey = CaptureProfileKey.Default)
     {
         _database.Execute(
             "DELETE FROM capture_regions WHERE app_id = $app AND profile_key = $profile AND region_kind = $kind",

@@ -1,5 +1,4 @@
 using System;
-using System.Drawing.Imaging;
 using System.Linq;
 
 namespace selvanex.App.Recognition;
@@ -121,18 +120,16 @@ public static class TitleWatchChangeDetector
         }
 
         const int globalArea = GlobalWidth * GlobalHeight;
-        const int textWidth = TextWidth;
-        const int textHeight = TextHeight;
-        var text = new byte[textWidth * textHeight];
+        var text = new byte[TextWidth * TextHeight];
         Array.Copy(signature, globalArea, text, 0, text.Length);
         Array.Sort(text);
         // The median of the sorted copy is the reference level; counting reads the unsorted
         // signature so that positions still line up.
-        var levelReferenceInk = text[text.Length / 2];
+        var medianLevel = text[text.Length / 2];
         var ink = 0;
         for (var localIndex = 0; localIndex < text.Length; localIndex++)
         {
-            if (Math.Abs(signature[globalArea + localIndex] - levelReferenceInk) >= InkContrast)
+            if (Math.Abs(signature[globalArea + localIndex] - medianLevel) >= InkContrast)
             {
                 ink++;
             }

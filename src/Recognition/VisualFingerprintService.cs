@@ -135,26 +135,26 @@ public sealed class VisualFingerprintService
 
         foreach (var binding in bindings)
         {
-            var modern = ScoreBinding(signature, binding);
-            var value = legacySignature is null ? null : ScoreBinding(legacySignature, binding);
+            var score = ScoreBinding(signature, binding);
+            var legacyScore = legacySignature is null ? null : ScoreBinding(legacySignature, binding);
             // When a legacy signature is given, each binding keeps the higher of its two scores.
-            if (value.HasValue && (modern is null || value > modern)) { modern = value; }
+            if (legacyScore.HasValue && (score is null || legacyScore > score)) { score = legacyScore; }
             // Bindings with no comparable sample are skipped and never count as best or second.
-            if (modern is null) { continue; }
+            if (score is null) { continue; }
 
-            if (modern > bestScore)
+            if (score > bestScore)
             {
                 // The previous best is demoted to second so the gap compares against the
                 // runner-up.
                 second = best;
                 secondScore = bestScore;
                 best = binding;
-                bestScore = modern.Value;
+                bestScore = score.Value;
             }
-            else if (modern > secondScore)
+            else if (score > secondScore)
             {
                 second = binding;
-                secondScore = modern.Value;
+                secondScore = score.Value;
             }
         }
 

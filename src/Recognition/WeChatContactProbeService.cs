@@ -2,9 +2,7 @@ using System.ComponentModel;
 using System.Windows.Automation;
 using selvanex.App.Infrastructure;
 using selvanex.App.Sessions;
-using Point = System.Drawing.Point;
 using Rectangle = System.Drawing.Rectangle;
-using Size = System.Drawing.Size;
 
 namespace selvanex.App.Recognition;
 
