@@ -16,7 +16,7 @@ public sealed partial class DockController : IDisposable
         var scale = NativeWindowEnumeration.GetScale(target.Handle);
         _lastScale = scale;
         var monitor = NativeWindowEnumeration.GetMonitorArea(target.Handle);
-        var workArea = monitor?.Work ?? ToRectangle(System.Windows.Forms.Screen.FromRectangle(target.Bounds).WorkingArea);
+        var workArea = monitor?.Work ?? System.Windows.Forms.Screen.FromRectangle(target.Bounds).WorkingArea;
         var placement = _selection.Current.Placement;
         var action = ZActionFor(decision.State);
         var reference = target.Handle;
@@ -96,11 +96,11 @@ public sealed partial class DockController : IDisposable
         var recent = _lastUsableTargetBounds;
         if (!recent.IsEmpty)
         {
-            workArea = ToRectangle(System.Windows.Forms.Screen.FromRectangle(recent).WorkingArea);
+            workArea = System.Windows.Forms.Screen.FromRectangle(recent).WorkingArea;
             return recent;
         }
         // Fall back to a 1280×720 area at the origin when no primary screen is reported.
-        workArea = ToRectangle(System.Windows.Forms.Screen.PrimaryScreen?.WorkingArea ?? new Rectangle(0, 0, 1280, 720));
+        workArea = System.Windows.Forms.Screen.PrimaryScreen?.WorkingArea ?? new Rectangle(0, 0, 1280, 720);
         return workArea;
     }
 
@@ -168,7 +168,7 @@ public sealed partial class DockController : IDisposable
     }
 
     private void UpdateAlertWindow(ConversationWindowSnapshot target, double scale, Rectangle workArea,
-        bool sidebarVisible, ZOrderAction z)
+        bool sidebarVisible, ZOrderAction action)
     {
         var associations = VisibleAssociations();
         // The alert stays hidden while the sidebar is shown, because the sidebar already covers
@@ -186,19 +186,19 @@ public sealed partial class DockController : IDisposable
         // The alert width is 296 logical pixels; at scale 1.25 it rounds to 370 physical pixels.
         var width = (int)Math.Round(296 * scale);
         var placement = _selection.Current.Placement;
-        var strip = _settings.EntryMode == EntryMode.Bubble
+        var entryBounds = _settings.EntryMode == EntryMode.Bubble
             ? DockLayoutCalculator.ComputeBubble(target.Bounds, _settings, scale)
             : DockLayoutCalculator.ComputeEdgeStrip(target.Bounds, placement, _settings, scale, workArea);
         // The alert opens on the outer side of the entry, 6 logical pixels away; at scale 1.5 that
         // gap is 9 physical pixels.
         var x = _settings.DockSide == DockSide.Right
-            ? strip.Right + (int)(6 * scale)
-            : strip.Left - width - (int)(6 * scale);
+            ? entryBounds.Right + (int)(6 * scale)
+            : entryBounds.Left - width - (int)(6 * scale);
         // When it would run past the right edge of the work area it flips to the left of the
         // entry.
         if (x + width > workArea.Right)
         {
-            x = strip.Left - width - (int)(6 * scale);
+            x = entryBounds.Left - width - (int)(6 * scale);
         }
         // When the left side also overflows, it sits inside the target's right edge with a 12
         // logical pixel margin, but never left of the work area.
@@ -213,9 +213,9 @@ public sealed partial class DockController : IDisposable
         }
         // The alert sizes itself to its content, so its real size is read back after it is shown;
         // if that read fails, the computed width and a height of 1 are used.
-        var reactual = NativeWindowEnumeration.TryGetWindowBounds(handle)?.Size ?? new System.Drawing.Size(width, 1);
-        PlaceWindow(_alert, new Rectangle(x, Math.Max(workArea.Top, strip.Top),
-            reactual.Width, reactual.Height), z, target.Handle);
+        var actualSize = NativeWindowEnumeration.TryGetWindowBounds(handle)?.Size ?? new System.Drawing.Size(width, 1);
+        PlaceWindow(_alert, new Rectangle(x, Math.Max(workArea.Top, entryBounds.Top),
+            actualSize.Width, actualSize.Height), action, target.Handle);
     }
 
     private void ShowCollapsedToast(string message)
@@ -232,7 +232,7 @@ public sealed partial class DockController : IDisposable
         var screen = reference.HasValue
             ? System.Windows.Forms.Screen.FromRectangle(reference.Value)
             : System.Windows.Forms.Screen.PrimaryScreen ?? System.Windows.Forms.Screen.AllScreens[0];
-        var work = ToRectangle(screen.WorkingArea);
+        var work = screen.WorkingArea;
         var scale = NativeWindowEnumeration.GetScale(handle);
         var width = (int)Math.Ceiling(size.Width * scale);
         var height = (int)Math.Ceiling(size.Height * scale);
@@ -303,7 +303,6 @@ public sealed partial class DockController : IDisposable
     }
     private static IntPtr EnsureHandle(Window window)
         => new WindowInteropHelper(window).EnsureHandle();
-    private static Rectangle ToRectangle(Rectangle rectangle) => rectangle;
     private bool ShouldExpandSidebar()
         => _detail is not null
            || _settings.ExpansionCondition switch
@@ -430,7 +429,7 @@ public sealed partial class DockController : IDisposable
         else if (_target is { } target)
         {
             anchor = target.Bounds;
-            workArea = ToRectangle(System.Windows.Forms.Screen.FromRectangle(anchor).WorkingArea);
+            workArea = System.Windows.Forms.Screen.FromRectangle(anchor).WorkingArea;
         }
         else
         {
@@ -444,15 +443,15 @@ public sealed partial class DockController : IDisposable
     }
     private void UpdateEntryState()
     {
-        var prompt = CountPendingForCurrent();
+        var pendingCount = CountPendingForCurrent();
         // Association alerts take priority over the unbound, pending and open states.
         var kind = VisibleAssociations().Count > 0 && _settings.EnableCrossConversationAssociationAlerts
             ? DockEntryKind.Association
             : !IsBound
                 ? DockEntryKind.Unbound
-                : prompt > 0 ? DockEntryKind.BoundWithTodos : DockEntryKind.Bound;
+                : pendingCount > 0 ? DockEntryKind.BoundWithTodos : DockEntryKind.Bound;
         var state = new DockEntryState(
-            kind == DockEntryKind.Association ? AssociationEntryLabel : CurrentDisplayName, prompt, kind);
+            kind == DockEntryKind.Association ? AssociationEntryLabel : CurrentDisplayName, pendingCount, kind);
         // Skip pushing the same state again unless an invalidation was signalled by a memo or
         // state change.
         if (!_entryStateInvalid && state == _entryState)

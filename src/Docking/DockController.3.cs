@@ -33,9 +33,9 @@ public sealed partial class DockController : IDisposable
             var verb = result.IsNew ? "已加入汇总待办" : "已更新汇总待办";
             var text = $"{verb}（共 {result.TotalCount} 项）：{DescribePaths(result.Paths)}";
             // The console sync paths are listed only when at least one file was written there.
-            if (result.SyncedPaths is { Count: > 0 } console)
+            if (result.SyncedPaths is { Count: > 0 } syncedPaths)
             {
-                text += "\n已同步控制台待办：" + DescribePaths(console);
+                text += "\n已同步控制台待办：" + DescribePaths(syncedPaths);
             }
             if (result.SyncWarning is not null)
             {
@@ -44,7 +44,7 @@ public sealed partial class DockController : IDisposable
             // The event carries the draft count, not result.TotalCount, so the receiver sees how
             // many items this call touched.
             PublishWorkBuddyEvent(
-                "todo.added",
+                WorkBuddyEventTypes.TodoAdded,
                 $"汇总待办新增 / 更新 {drafts.Count} 条",
                 new Dictionary<string, string>
                 {
@@ -352,7 +352,7 @@ public sealed partial class DockController : IDisposable
         if (publishToWorkBuddy)
         {
             PublishWorkBuddyEvent(
-                "group.naming.applied",
+                WorkBuddyEventTypes.GroupNamingApplied,
                 "群改名：" + newName,
                 new Dictionary<string, string>
                 {
@@ -371,7 +371,7 @@ public sealed partial class DockController : IDisposable
         if (count > 0)
         {
             PublishWorkBuddyEvent(
-                "group.naming.applied",
+                WorkBuddyEventTypes.GroupNamingApplied,
                 $"批量群改名：{count} 个",
                 new Dictionary<string, string> { ["count"] = count.ToString(CultureInfo.InvariantCulture) });
         }
@@ -415,7 +415,7 @@ public sealed partial class DockController : IDisposable
             return new ExportActionResult(false, "WorkBuddy 的交换目录与 Webhook 都已关闭。");
         }
 
-        var result = await PublishWorkBuddyAsync("bundle.exported", "手动导出同步包", null, options, notifyOnSuccess: false);
+        var result = await PublishWorkBuddyAsync(WorkBuddyEventTypes.BundleExported, "手动导出同步包", null, options, notifyOnSuccess: false);
         // A null result means the bundle could not be built, so nothing was written or sent.
         if (result is null)
         {

@@ -1,9 +1,6 @@
-using System.ComponentModel;
-using System.Diagnostics;
 using System.IO;
 using System.Windows;
 using System.Runtime.InteropServices;
-using WinForms = System.Windows.Forms;
 using selvanex.App.Association;
 using selvanex.App.Capture;
 using selvanex.App.Infrastructure;
@@ -11,7 +8,6 @@ using selvanex.App.Localization;
 using selvanex.App.Memos;
 using selvanex.App.Recognition;
 using selvanex.App.Windows;
-using DrawingColor = System.Drawing.Color;
 using DrawingRectangle = System.Drawing.Rectangle;
 
 namespace selvanex.App.Docking;
@@ -83,34 +79,34 @@ public sealed partial class DockController : IDisposable
 
     sealed class ProbeRequest
     {
-        public DockController controller = null!;
-        public ConversationWindowSnapshot snapshot = null!;
-        public IConversationAppAdapter adapter = null!;
-        public double scale;
-        public CaptureRegionSettings? userTitle;
-        public CaptureRegionSettings? userMessage;
-        public bool runOcr;
+        public DockController Controller = null!;
+        public ConversationWindowSnapshot Snapshot = null!;
+        public IConversationAppAdapter Adapter = null!;
+        public double Scale;
+        public CaptureRegionSettings? UserTitle;
+        public CaptureRegionSettings? UserMessage;
+        public bool RunOcr;
 
         internal TitleProbe ProbeTitle()
         {
             try
             {
-                using var raw = controller._capture.CaptureWindow(snapshot.Handle, false);
+                using var raw = Controller._capture.CaptureWindow(Snapshot.Handle, false);
                 if (raw is null)
                     return new TitleProbe(string.Empty, string.Empty, UiText.Format("CsFmt_3e6f1221ebfe", "窗口截图失败"));
                 var gray = GrayImage.FromBitmap(raw);
-                var layout = adapter.RegionLocator.Locate(gray, adapter.Scope.AppId, scale, userTitle, userMessage);
+                var layout = Adapter.RegionLocator.Locate(gray, Adapter.Scope.AppId, Scale, UserTitle, UserMessage);
                 using var title = WindowCaptureService.Crop(raw, layout.Title);
                 if (title is null)
                     return new TitleProbe(string.Empty, string.Empty, "标题区域无效，请在检测中心重新框选。");
-                var signature = controller._fingerprints.Capture(title);
+                var signature = Controller._fingerprints.Capture(title);
                 // Without OCR only the image fingerprint is returned, with an empty name.
-                if (!runOcr) return new TitleProbe(signature, string.Empty, null);
+                if (!RunOcr) return new TitleProbe(signature, string.Empty, null);
                 // Converts the title region from window-relative to screen coordinates for the
                 // accessibility lookup.
-                var screen = new DrawingRectangle(snapshot.Bounds.X + layout.Title.X, snapshot.Bounds.Y + layout.Title.Y, layout.Title.Width, layout.Title.Height);
-                var accessible = OcrDisplayNameMatcher.Clean(controller._uia.TryReadTitle(snapshot.Handle, screen, snapshot.Bounds));
-                var ocr = controller._ocr.ProbeTitle(title);
+                var screen = new DrawingRectangle(Snapshot.Bounds.X + layout.Title.X, Snapshot.Bounds.Y + layout.Title.Y, layout.Title.Width, layout.Title.Height);
+                var accessible = OcrDisplayNameMatcher.Clean(Controller._uia.TryReadTitle(Snapshot.Handle, screen, Snapshot.Bounds));
+                var ocr = Controller._ocr.ProbeTitle(title);
                 var visual = OcrDisplayNameMatcher.Clean(ocr.Ok ? ocr.Text : string.Empty);
                 // 优先无障碍树，OCR 仅作兜底。
                 var name = AutomaticSessionRegistration.IsValidName(accessible) ? accessible : visual;
@@ -120,30 +116,6 @@ public sealed partial class DockController : IDisposable
             {
                 WindowDiagnosticLogger.Instance.Error("读取标题失败", ex);
                 return new TitleProbe(string.Empty, string.Empty, ex.Message);
-            }
-        }
-    }
-
-    sealed class ItemExportRequest
-    {
-        public DockController owner = null!;
-        public string sessionName = null!;
-        public string itemId = null!;
-        public string content = null!;
-        public IReadOnlyList<MemoAttachment> attachments = null!;
-
-        internal (string, string?) ExportAndOpen()
-        {
-            // Only the first path returned by the exporter is opened.
-            var path = owner.Exporter.ExportSingleItem(sessionName, itemId, content, attachments, TodoExportFormat.Html)[0];
-            try
-            {
-                Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
-                return (path, null);
-            }
-            catch (Exception ex) when (ex is Win32Exception or InvalidOperationException or IOException or UnauthorizedAccessException)
-            {
-                return (path, ex.Message);
             }
         }
     }

@@ -106,8 +106,8 @@ public sealed partial class DockController : IDisposable
         }
 
         _targetWasActive = active;
-        var size = _triggers.ObserveWindowSize(target.Bounds.Size, now);
-        if (size == WindowSizeObservation.Settled)
+        var sizeObservation = _triggers.ObserveWindowSize(target.Bounds.Size, now);
+        if (sizeObservation == WindowSizeObservation.Settled)
         {
             _scheduler.Request("窗口尺寸稳定");
         }
@@ -117,7 +117,7 @@ public sealed partial class DockController : IDisposable
             _scheduler.Request("点击会话列表");
         }
 
-        if (CurrentHostReadsContent && size != WindowSizeObservation.Resizing)
+        if (CurrentHostReadsContent && sizeObservation != WindowSizeObservation.Resizing)
         {
             WatchTitle(Current, target, now);
             CheckAssociations(Current, target, now);

@@ -306,7 +306,7 @@ public sealed partial class DockController : IDisposable
     /// <summary>Saves a title region the user selected in the detection center for the current app.</summary>
     public void SaveTitleRegion(CaptureRegionSettings region)
     {
-        _regionStore.Save(Current.Scope.AppId, "title", region);
+        _regionStore.Save(Current.Scope.AppId, CaptureRegionKind.Title, region);
         Current.TitleRegion = null;
         _scheduler.Request("标题区域已更新");
     }
@@ -314,7 +314,7 @@ public sealed partial class DockController : IDisposable
     /// <summary>Drops the user's title region so the located or default one is used again.</summary>
     public void ResetTitleRegion()
     {
-        _regionStore.Reset(Current.Scope.AppId, "title");
+        _regionStore.Reset(Current.Scope.AppId, CaptureRegionKind.Title);
         Current.TitleRegion = null;
         _scheduler.Request("标题区域已重置");
     }

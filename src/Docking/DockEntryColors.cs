@@ -1,5 +1,4 @@
 using System.Windows.Media;
-using Color = System.Windows.Media.Color;
 
 namespace selvanex.App.Docking;
 

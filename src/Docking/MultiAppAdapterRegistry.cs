@@ -28,7 +28,7 @@ public static class MultiAppAdapterRegistry
     /// <summary>企业微信：始终启用，读取会话内容。</summary>
     public static ConversationHostDescriptor WeWork { get; } = new(
         ConversationHostKind.WeWork, AppScope.WeWorkDefault.AppId, "企业微信",
-        ["WXWork"], DockPlacementProfile.WeWork, ReadsConversationContent: true);
+        [WeWorkWindowService.ProcessName], DockPlacementProfile.WeWork, ReadsConversationContent: true);
 
     /// <summary>Outlook（含新版 olk）：可选，只贴边。</summary>
     public static ConversationHostDescriptor Outlook { get; } = new(

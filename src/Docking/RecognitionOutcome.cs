@@ -1,7 +1,5 @@
 using System.Drawing;
-using AppEvidence=selvanex.App.Recognition.BindingEvidence;
-using AppFingerprintMatch=selvanex.App.Recognition.FingerprintMatch;
-using AppOcrMatch=selvanex.App.Recognition.OcrNameMatch;
+using selvanex.App.Recognition;
 
 namespace selvanex.App.Docking;
 
@@ -12,9 +10,9 @@ namespace selvanex.App.Docking;
 internal sealed record RecognitionOutcome(
     bool Success,
     string Error,
-    AppEvidence Evidence,
-    AppFingerprintMatch Fingerprint,
-    AppOcrMatch OcrMatch,
+    BindingEvidence Evidence,
+    FingerprintMatch Fingerprint,
+    OcrNameMatch OcrMatch,
     string CleanedName,
     string TitleSignature,
     string Engine,
@@ -34,9 +32,9 @@ internal sealed record RecognitionOutcome(
     public static RecognitionOutcome Failure(string error)=>new(
         false,
         error,
-        AppEvidence.None(error),
-        AppFingerprintMatch.None,
-        AppOcrMatch.Empty(""),
+        BindingEvidence.None(error),
+        FingerprintMatch.None,
+        OcrNameMatch.Empty(""),
         string.Empty,
         string.Empty,
         string.Empty,

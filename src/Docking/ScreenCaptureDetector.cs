@@ -53,13 +53,12 @@ public static class ScreenCaptureDetector
 
         if (!CoversAnyScreen(window.Bounds, screens)) return false;
 
-        // hasTitle is true when the title is empty or whitespace.
-        var hasTitle = string.IsNullOrWhiteSpace(window.Title);
+        var isUntitled = string.IsNullOrWhiteSpace(window.Title);
         // Returns true for known capture tools, for the chat app's own windows that are untitled
         // or topmost, and for any untitled topmost window.
         if (!IsCaptureTool(window.ProcessName, window.ClassName, window.Title) &&
-            (!belongsToConversationApp || (!hasTitle && !window.IsTopmost)) &&
-            !(window.IsTopmost && hasTitle))
+            (!belongsToConversationApp || (!isUntitled && !window.IsTopmost)) &&
+            !(window.IsTopmost && isUntitled))
         {
             return false;
         }

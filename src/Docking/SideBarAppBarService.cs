@@ -56,7 +56,7 @@ internal sealed class SideBarAppBarService : IDisposable
         if (_lastRequest == request && !ReservedBounds.IsEmpty)
             return ReservedBounds;
 
-        var edge = (uint)(side == DockSide.Right ? AbeRight : AbeLeft);
+        var edge = side == DockSide.Right ? AbeRight : AbeLeft;
         var requested = AppBarGeometry.ComputeRequestedRect(monitor, widthPx, side);
 
         var data = NewData(hwnd);

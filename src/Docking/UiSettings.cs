@@ -1,4 +1,4 @@
-using System;
+using selvanex.App.Memos;
 
 namespace selvanex.App.Docking;
 
@@ -115,7 +115,7 @@ public sealed record UiSettings
     /// switched-on webhook with an empty URL is reported as disabled rather than as a broken
     /// target. The exchange flag is passed through as is.
     /// </summary>
-    public selvanex.App.Memos.WorkBuddyOptions ToWorkBuddyOptions() => new(
+    public WorkBuddyOptions ToWorkBuddyOptions() => new(
         WorkBuddyExchangeEnabled,
         WorkBuddyExchangeDir,
         WorkBuddyWebhookEnabled && !string.IsNullOrWhiteSpace(WorkBuddyWebhookUrl),
@@ -125,8 +125,8 @@ public sealed record UiSettings
     /// Parsing happens on each call; Normalize stores the parsed pattern back, so an unparsable
     /// pattern is replaced by whatever ParseOrDefault returns.
     /// </summary>
-    public selvanex.App.Memos.GroupNamingTemplate ResolveGroupNamingTemplate() =>
-        selvanex.App.Memos.GroupNamingTemplate.ParseOrDefault(GroupNamingTemplatePattern);
+    public GroupNamingTemplate ResolveGroupNamingTemplate() =>
+        GroupNamingTemplate.ParseOrDefault(GroupNamingTemplatePattern);
 
     /// <summary>
     /// Returns a copy with every numeric adjustment clamped into its Min/Max range and every string
@@ -148,7 +148,7 @@ public sealed record UiSettings
         SaveSelectedMessageShortcut = Sanitize(SaveSelectedMessageShortcut, DefaultSaveSelectedMessageShortcut),
         MultiSelectMessagesShortcut = Sanitize(MultiSelectMessagesShortcut, DefaultMultiSelectMessagesShortcut),
         ConsoleTodoSyncPath = (ConsoleTodoSyncPath ?? string.Empty).Trim().Trim('"'),
-        GroupNamingTemplatePattern = selvanex.App.Memos.GroupNamingTemplate
+        GroupNamingTemplatePattern = GroupNamingTemplate
             .ParseOrDefault(GroupNamingTemplatePattern).Pattern,
         AiNamingEndpoint = (AiNamingEndpoint ?? string.Empty).Trim(),
         AiNamingModel = string.IsNullOrWhiteSpace(AiNamingModel) ? DefaultAiNamingModel : AiNamingModel.Trim(),

@@ -1,3 +1,4 @@
+using selvanex.App.Infrastructure;
 using selvanex.App.Localization;
 using selvanex.App.Memos;
 using selvanex.App.Recognition;
@@ -47,7 +48,7 @@ public sealed class WeChatConversationAdapter : IConversationAppAdapter
 
         if (wasMinimized)
         {
-            selvanex.App.Infrastructure.WindowDiagnosticLogger.Instance.Info(UiText.Format("ConversationRestored", DisplayName));
+            WindowDiagnosticLogger.Instance.Info(UiText.Format("ConversationRestored", DisplayName));
         }
 
         // Null means success; any non-null string is a localized failure message meant for

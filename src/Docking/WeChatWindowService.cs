@@ -148,13 +148,13 @@ public sealed class WeChatWindowService
             score += 180;
         }
 
-        // The second tier tests height against MinWidth (520), so a 700×560 window gets 80 while a
+        // The second tier needs a height of 520, so a 700×560 window gets 80 while a
         // 700×500 one gets 0.
         if (window.Bounds.Width >= 820 && window.Bounds.Height >= 620)
         {
             score += 140;
         }
-        else if (window.Bounds.Width >= 680 && window.Bounds.Height >= MinWidth)
+        else if (window.Bounds.Width >= 680 && window.Bounds.Height >= 520)
         {
             score += 80;
         }

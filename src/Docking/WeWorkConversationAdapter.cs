@@ -13,7 +13,7 @@ public sealed class WeWorkConversationAdapter : IConversationAppAdapter
     private readonly WeWorkWindowService _service = new();
 
     /// <summary>检查进程是否存在（无窗口期停靠的验证抽象）。</summary>
-    private readonly RunningProcessProbe _processProbe = new(["WXWork"]);
+    private readonly RunningProcessProbe _processProbe = new([WeWorkWindowService.ProcessName]);
 
     public AdaptiveRegionLocator RegionLocator { get; } = new WeWorkRegionLocator();
 

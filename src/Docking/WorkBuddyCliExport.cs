@@ -1,3 +1,4 @@
+using selvanex.App.Infrastructure;
 using selvanex.App.Memos;
 
 namespace selvanex.App.Docking;
@@ -92,7 +93,7 @@ public static class WorkBuddyCliExport
             var targetDir = service.WriteBundle(bundle, exchangeDir);
             // The event is appended only after WriteBundle returns, so a failed write never logs
             // "bundle.exported".
-            service.AppendEvent(service.CreateEvent("bundle.exported", "命令行导出同步包", null), exchangeDir);
+            service.AppendEvent(service.CreateEvent(WorkBuddyEventTypes.BundleExported, "命令行导出同步包", null), exchangeDir);
             return new WorkBuddyCliResult(
                 ExitOk,
                 $"已导出 WorkBuddy 同步包：{targetDir}（会话 {bundle.Sessions.Count}、待办 {bundle.Todos.Count}、项目记录 {bundle.ProjectRecords.Count}）");
@@ -100,7 +101,7 @@ public static class WorkBuddyCliExport
         catch (Exception ex) when (ex is ArgumentException or IOException or UnauthorizedAccessException or InvalidOperationException
             or System.Text.Json.JsonException or Microsoft.Data.Sqlite.SqliteException)
         {
-            selvanex.App.Infrastructure.WindowDiagnosticLogger.Instance.Error("命令行导出 WorkBuddy 同步包失败", ex);
+            WindowDiagnosticLogger.Instance.Error("命令行导出 WorkBuddy 同步包失败", ex);
             return new WorkBuddyCliResult(ExitFailed, "导出失败：" + ex.Message);
         }
     }
