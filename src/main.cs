@@ -4,13 +4,17 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
+using Microsoft.Data.Sqlite;
+using selvanex.App.Docking;
+using selvanex.App.Infrastructure;
+using selvanex.App.Memos;
 
 namespace selvanex.App
 {
     public partial class App : Application
     {
-        private selvanex.App.Infrastructure.SingleInstanceManager? _singleInstance;
-        private selvanex.App.Docking.DockController? _controller;
+        private SingleInstanceManager? _singleInstance;
+        private DockController? _controller;
         private MainWindow? _mainWindow;
         private System.Windows.Forms.NotifyIcon? _trayIcon;
         private bool _shuttingDown;
@@ -19,7 +23,7 @@ namespace selvanex.App
         {
             base.OnStartup(e);
             RegisterExceptionHandlers();
-            if (selvanex.App.Docking.WorkBuddyCliExport.IsRequested(e.Args))
+            if (WorkBuddyCliExport.IsRequested(e.Args))
             {
                 // The CLI export path returns before the single-instance check, so an export can
                 // run while the tray copy is running; Shutdown carries the export exit code as the
@@ -31,8 +35,8 @@ namespace selvanex.App
             // The callback fires when a later copy signals this one; it is marshalled through
             // BeginInvoke so the window is shown on the UI thread, whatever thread delivers the
             // signal.
-            _singleInstance = new selvanex.App.Infrastructure.SingleInstanceManager(() =>
-                Dispatcher.BeginInvoke((System.Action)ShowMainWindow));
+            _singleInstance = new SingleInstanceManager(() =>
+                Dispatcher.BeginInvoke(ShowMainWindow));
             if (!_singleInstance.IsFirstInstance)
             {
                 // A second copy only asks the running copy to show its main window, then exits
@@ -46,11 +50,11 @@ namespace selvanex.App
             {
                 StartServices();
             }
-            catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException
-                or InvalidOperationException or Microsoft.Data.Sqlite.SqliteException)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
+                or InvalidOperationException or SqliteException)
             {
-                selvanex.App.Infrastructure.WindowDiagnosticLogger.Instance.Error("启动失败", ex);
-                System.Windows.MessageBox.Show("无边记启动失败：" + ex.Message,
+                WindowDiagnosticLogger.Instance.Error("启动失败", ex);
+                MessageBox.Show("无边记启动失败：" + ex.Message,
                     Localization.UiText.Get("SidebarWindow_Text_024"),
                     MessageBoxButton.OK, MessageBoxImage.Error);
                 ShutdownNow();
@@ -63,7 +67,7 @@ namespace selvanex.App
         {
             // Exit code 2 is returned before any directory, log or database setup, so a bad
             // argument touches no storage.
-            if (!selvanex.App.Docking.WorkBuddyCliExport.TryParse(args, out var request, out var parseError))
+            if (!WorkBuddyCliExport.TryParse(args, out var request, out var parseError))
             {
                 Console.Error.WriteLine(parseError);
                 return 2;
@@ -71,27 +75,27 @@ namespace selvanex.App
 
             try
             {
-                var directories = new selvanex.App.Memos.LocalDataDirectoryService();
+                var directories = new LocalDataDirectoryService();
                 // The logger is configured only after the directories exist, because it writes
                 // under LogsDirectory.
                 directories.EnsureCreated();
-                selvanex.App.Infrastructure.WindowDiagnosticLogger.Instance.Configure(directories.LogsDirectory);
-                var database = new selvanex.App.Memos.SqliteDatabase(directories.DatabasePath);
+                WindowDiagnosticLogger.Instance.Configure(directories.LogsDirectory);
+                var database = new SqliteDatabase(directories.DatabasePath);
                 database.Initialize();
                 // The migration runs before the settings load, so the settings store reads the
                 // migrated schema. StartServices keeps the same order.
-                selvanex.App.Memos.AppScopeMigrator.Migrate(database);
-                var settings = new selvanex.App.Docking.SqliteUiSettingsStore(database).Load();
-                var result = selvanex.App.Docking.WorkBuddyCliExport.Run(
+                AppScopeMigrator.Migrate(database);
+                var settings = new SqliteUiSettingsStore(database).Load();
+                var result = WorkBuddyCliExport.Run(
                     request, settings, directories, database, DateTimeOffset.Now,
-                    selvanex.App.Infrastructure.AppVersionInfo.Current);
+                    AppVersionInfo.Current);
                 (result.ExitCode == 0 ? Console.Out : Console.Error).WriteLine(result.Message);
                 return result.ExitCode;
             }
-            catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException
-                or InvalidOperationException or Microsoft.Data.Sqlite.SqliteException)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
+                or InvalidOperationException or SqliteException)
             {
-                selvanex.App.Infrastructure.WindowDiagnosticLogger.Instance.Error("命令行导出初始化失败", ex);
+                WindowDiagnosticLogger.Instance.Error("命令行导出初始化失败", ex);
                 Console.Error.WriteLine("导出失败：" + ex.Message);
                 return 1;
             }
@@ -109,15 +113,15 @@ namespace selvanex.App
 
         private void StartServices()
         {
-            var directories = new selvanex.App.Memos.LocalDataDirectoryService();
+            var directories = new LocalDataDirectoryService();
             directories.EnsureCreated();
-            selvanex.App.Infrastructure.WindowDiagnosticLogger.Instance.Configure(directories.LogsDirectory);
-            selvanex.App.Infrastructure.WindowDiagnosticLogger.Instance.Info(
-                "无边记 v" + selvanex.App.Infrastructure.AppVersionInfo.Current + " 启动");
-            var database = new selvanex.App.Memos.SqliteDatabase(directories.DatabasePath);
+            WindowDiagnosticLogger.Instance.Configure(directories.LogsDirectory);
+            WindowDiagnosticLogger.Instance.Info(
+                "无边记 v" + AppVersionInfo.Current + " 启动");
+            var database = new SqliteDatabase(directories.DatabasePath);
             database.Initialize();
-            selvanex.App.Memos.AppScopeMigrator.Migrate(database);
-            _controller = new selvanex.App.Docking.DockController(directories, database);
+            AppScopeMigrator.Migrate(database);
+            _controller = new DockController(directories, database);
             // The controller can request exit through the same guarded path as the tray's exit
             // command.
             _controller.ExitRequested += ExitApplication;
@@ -151,7 +155,7 @@ namespace selvanex.App
             _trayIcon = new System.Windows.Forms.NotifyIcon
             {
                 Text = Localization.UiText.Get("SidebarWindow_Text_024") + " "
-                    + selvanex.App.Infrastructure.AppVersionInfo.DisplayVersion,
+                    + AppVersionInfo.DisplayVersion,
                 Icon = LoadTrayIcon(),
                 ContextMenuStrip = menu,
                 Visible = true
@@ -159,7 +163,7 @@ namespace selvanex.App
             _trayIcon.DoubleClick += (_, _) => ShowMainWindow();
         }
 
-        private static void AddMenuItem(System.Windows.Forms.ContextMenuStrip menu, string text, System.Action action)
+        private static void AddMenuItem(System.Windows.Forms.ContextMenuStrip menu, string text, Action action)
         {
             // Every tray command runs behind RunGuarded, so one failing command is logged instead
             // of reaching the dispatcher handler.
@@ -170,16 +174,16 @@ namespace selvanex.App
         {
             try
             {
-                var resource = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/Assets/logo.ico"));
+                var resource = GetResourceStream(new Uri("pack://application:,,,/Assets/logo.ico"));
                 if (resource is not null)
                 {
                     using Stream stream = resource.Stream;
                     return new System.Drawing.Icon(stream);
                 }
             }
-            catch (Exception ex) when (ex is System.IO.IOException or ArgumentException or InvalidOperationException)
+            catch (Exception ex) when (ex is IOException or ArgumentException or InvalidOperationException)
             {
-                selvanex.App.Infrastructure.WindowDiagnosticLogger.Instance.Warn("加载托盘图标失败：" + ex.Message);
+                WindowDiagnosticLogger.Instance.Warn("加载托盘图标失败：" + ex.Message);
             }
 
             // The stock application icon is used when the resource is missing or fails to load, so
@@ -216,7 +220,7 @@ namespace selvanex.App
 
             // The exit is deferred through the dispatcher so that a caller on another thread, or
             // inside a menu click handler, does not shut down mid-callback.
-            Dispatcher.BeginInvoke((System.Action)(() =>
+            Dispatcher.BeginInvoke(() =>
             {
                 if (_mainWindow is not null)
                 {
@@ -226,7 +230,7 @@ namespace selvanex.App
                 }
 
                 ShutdownNow();
-            }));
+            });
         }
 
         private void ShutdownNow()
@@ -239,10 +243,10 @@ namespace selvanex.App
         {
             DispatcherUnhandledException += OnDispatcherUnhandledException;
             AppDomain.CurrentDomain.UnhandledException += (_, args) =>
-                selvanex.App.Infrastructure.WindowDiagnosticLogger.Instance.Error("未处理的域异常", args.ExceptionObject as Exception);
+                WindowDiagnosticLogger.Instance.Error("未处理的域异常", args.ExceptionObject as Exception);
             TaskScheduler.UnobservedTaskException += (_, args) =>
             {
-                selvanex.App.Infrastructure.WindowDiagnosticLogger.Instance.Error("未观察到的任务异常", args.Exception);
+                WindowDiagnosticLogger.Instance.Error("未观察到的任务异常", args.Exception);
                 // Marking the exception observed after logging keeps it from being escalated by
                 // the runtime.
                 args.SetObserved();
@@ -251,21 +255,21 @@ namespace selvanex.App
 
         private static void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
         {
-            selvanex.App.Infrastructure.WindowDiagnosticLogger.Instance.Error("界面线程未处理异常", e.Exception);
+            WindowDiagnosticLogger.Instance.Error("界面线程未处理异常", e.Exception);
             // 标记为已处理，避免单个界面异常直接终止常驻进程。
             e.Handled = true;
         }
 
         /// <summary>托盘菜单命令的异常屏障：就地捕获并记入诊断日志。</summary>
-        private static void RunGuarded(string name, System.Action action)
+        private static void RunGuarded(string name, Action action)
         {
             try
             {
                 action();
             }
-            catch (Exception ex) when (ex is System.InvalidOperationException or System.IO.IOException or System.UnauthorizedAccessException)
+            catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException)
             {
-                selvanex.App.Infrastructure.WindowDiagnosticLogger.Instance.Error("托盘命令“" + name + "”失败", ex);
+                WindowDiagnosticLogger.Instance.Error("托盘命令“" + name + "”失败", ex);
             }
         }
     }
@@ -275,14 +279,14 @@ namespace selvanex.App
 {
     public partial class MainWindow : Window
     {
-        private readonly selvanex.App.Docking.DockController _controller;
+        private readonly DockController _controller;
 
-        public MainWindow(selvanex.App.Docking.DockController controller)
+        public MainWindow(DockController controller)
         {
             _controller = controller;
             InitializeComponent();
-            Title = "SideMemo · 无边记 " + selvanex.App.Infrastructure.AppVersionInfo.DisplayVersion;
-            RunningTitleText.Text = $"SideMemo (SMTD) 正在运行 ({selvanex.App.Infrastructure.AppVersionInfo.DisplayVersion})";
+            Title = BrandIdentity.BrandTitle + " " + AppVersionInfo.DisplayVersion;
+            RunningTitleText.Text = $"SideMemo (SMTD) 正在运行 ({AppVersionInfo.DisplayVersion})";
         }
 
         public bool AllowClose { get; set; }
@@ -323,7 +327,7 @@ namespace selvanex.App
 
         private async void OnCheckUpdateClick(object sender, RoutedEventArgs e)
         {
-            HintText.Text = "正在检查更新（当前 " + selvanex.App.Infrastructure.AppVersionInfo.DisplayVersion + "）...";
+            HintText.Text = "正在检查更新（当前 " + AppVersionInfo.DisplayVersion + "）...";
             // The button stays enabled during the await, so repeated clicks start overlapping
             // checks. The last one to finish sets the hint text.
             var result = await _controller.CheckForUpdatesAsync(showWindow: true);
@@ -345,7 +349,7 @@ namespace selvanex.App.Windows
     {
         private bool _isSelected;
 
-        public AllMemoRow(int index, selvanex.App.Memos.CurrentMemoOverviewItem item)
+        public AllMemoRow(int index, CurrentMemoOverviewItem item)
         {
             Index = index;
             Item = item;
@@ -357,7 +361,7 @@ namespace selvanex.App.Windows
         public int Index { get; }
 
         /// <summary>该行对应的备忘概览条目。</summary>
-        public selvanex.App.Memos.CurrentMemoOverviewItem Item { get; }
+        public CurrentMemoOverviewItem Item { get; }
 
         /// <summary>复选框勾选态，变更时发出 PropertyChanged 通知。</summary>
         public bool IsSelected
@@ -396,11 +400,11 @@ namespace selvanex.App.Windows
     public static class AllMemoSelection
     {
         /// <summary>返回可见行中已勾选的行。</summary>
-        public static System.Collections.Generic.IReadOnlyList<AllMemoRow> SelectedOf(
-            System.Collections.Generic.IEnumerable<AllMemoRow> visibleRows)
+        public static IReadOnlyList<AllMemoRow> SelectedOf(
+            IEnumerable<AllMemoRow> visibleRows)
             => visibleRows.Where(r => r.IsSelected).ToList();
 
-        public static bool? Summarize(System.Collections.Generic.IReadOnlyCollection<AllMemoRow> visibleRows)
+        public static bool? Summarize(IReadOnlyCollection<AllMemoRow> visibleRows)
         {
             // An empty list reports false, unchecked, rather than indeterminate, so the header
             // checkbox shows as cleared.
@@ -415,7 +419,7 @@ namespace selvanex.App.Windows
             return selected == 0 ? false : selected == visibleRows.Count ? true : null;
         }
 
-        public static void ToggleAll(System.Collections.Generic.IReadOnlyCollection<AllMemoRow> visibleRows)
+        public static void ToggleAll(IReadOnlyCollection<AllMemoRow> visibleRows)
         {
             // Only "all checked" toggles to clear. A partial selection or none toggles to select
             // all, so with 1 of 3 rows checked every row becomes checked.
@@ -427,18 +431,18 @@ namespace selvanex.App.Windows
         }
 
         /// <summary>在行集重新生成前抓取已勾选行的键。</summary>
-        public static System.Collections.Generic.HashSet<string> CaptureKeys(
-            System.Collections.Generic.IEnumerable<AllMemoRow> rows)
+        public static HashSet<string> CaptureKeys(
+            IEnumerable<AllMemoRow> rows)
             => rows.Where(r => r.IsSelected).Select(r => r.SelectionKey)
-                .ToHashSet(System.StringComparer.Ordinal);
+                .ToHashSet(StringComparer.Ordinal);
 
         /// <summary>
         /// Every row is overwritten, so rows whose keys are absent are cleared, not left unchanged.
         /// Keys with no matching row are simply ignored.
         /// </summary>
         public static void Restore(
-            System.Collections.Generic.IEnumerable<AllMemoRow> rows,
-            System.Collections.Generic.ISet<string> keys)
+            IEnumerable<AllMemoRow> rows,
+            ISet<string> keys)
         {
             foreach (var row in rows)
             {

@@ -58,12 +58,12 @@ public sealed class AutoUpdateService : IDisposable
     }
 
     /// <summary>生成候选清单地址（Cloudflare 优先，其次 GitHub Pages / Releases / jsDelivr / raw）。</summary>
-    public static string[] BuildUrls(string? cloudflareBaseUrl, string? githubRepo, string? branch = "main")
+    public static string[] BuildUrls(string? cloudflareBaseUrl, string? githubRepo, string? branch = DefaultGitHubBranch)
     {
         var urls = new List<string>
         {
             $"{DefaultCloudflarePagesUrl.TrimEnd('/')}/latest.json",
-            $"https://update-mirror.example/latest.json"
+            "https://update-mirror.example/latest.json"
         };
 
         var gitBranch = string.IsNullOrWhiteSpace(branch) ? DefaultGitHubBranch : branch.Trim();
@@ -129,7 +129,7 @@ public sealed class AutoUpdateService : IDisposable
 
             if (AppVersionInfo.Compare(manifest.Version, AppVersionInfo.Current) <= 0)
             {
-                var host = Uri.TryCreate(sourceUrl, UriKind.Absolute, out var u) ? u.Host : sourceUrl;
+                var host = Uri.TryCreate(sourceUrl, UriKind.Absolute, out var uri) ? uri.Host : sourceUrl;
                 var msg = $"已是最新版本 {AppVersionInfo.DisplayVersion}（云端源：{host}）";
                 LastStatus = msg;
                 WindowDiagnosticLogger.Instance.SetStatus("update", msg);
@@ -203,7 +203,7 @@ public sealed class AutoUpdateService : IDisposable
                     ReadStr(root, "sha256") ?? string.Empty,
                     ReadStr(root, "publishedAt") ?? string.Empty,
                     ReadStr(root, "notes") ?? string.Empty,
-                    root.TryGetProperty("size", out var sz) && sz.ValueKind == JsonValueKind.Number && sz.TryGetInt64(out var szv) && szv > 0 ? szv : (long?)null);
+                    root.TryGetProperty("size", out var sizeElem) && sizeElem.ValueKind == JsonValueKind.Number && sizeElem.TryGetInt64(out var size) && size > 0 ? size : null);
                 return (manifest, candidate, string.Empty);
             }
             catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or UriFormatException)

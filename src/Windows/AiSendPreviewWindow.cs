@@ -31,7 +31,7 @@ internal sealed class AiSendPreviewWindow : Window
         var header = new StackPanel { Margin = new Thickness(0, 0, 0, 8) };
         header.Children.Add(UiFactory.Text(
             $"将发送到：{endpoint}\n模型：{request.Model} · 共 {request.Ids.Count} 个群",
-            12, "#374151", System.Windows.FontWeights.SemiBold, true));
+            12, "#374151", FontWeights.SemiBold, true));
         header.Children.Add(UiFactory.Text(
             "下面是将要发送的完整内容：只含清洗后的群名与提取到的关键词，不含聊天原文；姓名、电话、邮箱已被清洗。点击“发送”才会联网。",
             12, "#6B7280", null, true, new Thickness(0, 4, 0, 0)));
@@ -40,8 +40,8 @@ internal sealed class AiSendPreviewWindow : Window
 
         var buttons = new StackPanel
         {
-            Orientation = System.Windows.Controls.Orientation.Horizontal,
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Right
+            Orientation = Orientation.Horizontal,
+            HorizontalAlignment = HorizontalAlignment.Right
         };
         // Setting DialogResult on a modal window also closes it, so the buttons need no separate
         // Close call.

@@ -122,7 +122,7 @@ public partial class AllMemosWindow : Window
 
         try
         {
-            System.Windows.Clipboard.SetText(builder.ToString());
+            Clipboard.SetText(builder.ToString());
             SummaryText.Text = $"已复制 {targets.Count} 条备忘到剪贴板。";
         }
         catch (COMException ex)
@@ -163,7 +163,7 @@ public partial class AllMemosWindow : Window
                 SummaryText.Text = result;
             }
         }
-        catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception)
+        catch (Exception ex) when (ex is InvalidOperationException or Win32Exception)
         {
             WindowDiagnosticLogger.Instance.Error("跳转失败", ex);
             SummaryText.Text = ex.Message;
@@ -262,13 +262,13 @@ public partial class AllMemosWindow : Window
         }
 
         var item = row.Item;
-        var itemId = item.IsTodo ? item.TodoId : "memo:" + item.ScopeKey;
+        var itemId = ItemIdOf(item);
         try
         {
             var result = await _controller.AddToFinalTodoAsync(item.ObjectName, itemId, item.Content, item.Attachments, TodoExportFormat.All, item.ScopeKey);
             SummaryText.Text = result.Message;
         }
-        catch (Exception ex) when (ex is InvalidOperationException or System.IO.IOException)
+        catch (Exception ex) when (ex is InvalidOperationException or IOException)
         {
             WindowDiagnosticLogger.Instance.Error("加入汇总待办失败", ex);
             SummaryText.Text = "加入汇总待办失败：" + ex.Message;
@@ -393,7 +393,7 @@ public partial class AllMemosWindow : Window
             Reload();
             SummaryText.Text = outcome.Message;
         }
-        catch (Exception ex) when (ex is InvalidOperationException or System.IO.IOException or ArgumentException)
+        catch (Exception ex) when (ex is InvalidOperationException or IOException or ArgumentException)
         {
             WindowDiagnosticLogger.Instance.Error("二次编辑备忘失败", ex);
             SummaryText.Text = "二次编辑失败：" + ex.Message;
@@ -439,7 +439,7 @@ public partial class AllMemosWindow : Window
             var result = await _controller.ExportSingleAndOpenHtmlAsync(item.ObjectName, ItemIdOf(item), item.Content, item.Attachments);
             SummaryText.Text = result.Message;
         }
-        catch (Exception ex) when (ex is InvalidOperationException or System.IO.IOException)
+        catch (Exception ex) when (ex is InvalidOperationException or IOException)
         {
             WindowDiagnosticLogger.Instance.Error("单条导出 HTML 失败", ex);
             SummaryText.Text = "导出 HTML 失败：" + ex.Message;
@@ -454,7 +454,7 @@ public partial class AllMemosWindow : Window
             var result = await _controller.ExportAndOpenMemosHtmlAsync(items, title);
             SummaryText.Text = result.Message;
         }
-        catch (Exception ex) when (ex is InvalidOperationException or System.IO.IOException)
+        catch (Exception ex) when (ex is InvalidOperationException or IOException)
         {
             WindowDiagnosticLogger.Instance.Error("导出 HTML 失败", ex);
             SummaryText.Text = "导出 HTML 失败：" + ex.Message;
@@ -502,7 +502,7 @@ public partial class AllMemosWindow : Window
                 }
             }
         }
-        catch (Exception ex) when (ex is InvalidOperationException or System.IO.IOException)
+        catch (Exception ex) when (ex is InvalidOperationException or IOException)
         {
             WindowDiagnosticLogger.Instance.Error("批量导出失败", ex);
             failures.Add(ex.Message);
@@ -579,7 +579,7 @@ public partial class AllMemosWindow : Window
                 processed++;
                 touchedScopes.Add(row.Item.ScopeKey);
             }
-            catch (Exception ex) when (ex is SqliteException or InvalidOperationException or System.IO.IOException)
+            catch (Exception ex) when (ex is SqliteException or InvalidOperationException or IOException)
             {
                 WindowDiagnosticLogger.Instance.Error(errorLog, ex);
                 firstError ??= ex.Message;
@@ -605,7 +605,7 @@ public partial class AllMemosWindow : Window
         {
             SummaryText.Text = (await _controller.OpenFinalTodoAsync(format)).Message;
         }
-        catch (Exception ex) when (ex is InvalidOperationException or System.IO.IOException)
+        catch (Exception ex) when (ex is InvalidOperationException or IOException)
         {
             WindowDiagnosticLogger.Instance.Error("打开汇总待办失败", ex);
             SummaryText.Text = "打开汇总待办失败：" + ex.Message;

@@ -14,7 +14,6 @@ public partial class DockEdgeStripWindow : Window
 {
   private const int HoverDelayMs = 160;
   private const int MaxVerticalChars = 12;
-  private const long DockWindowNonActivatingExtendedStyleFlags = 0x08000080;
   private readonly DispatcherTimer _hoverTimer;
   private readonly DragGesture _drag = new DragGesture();
 
@@ -37,7 +36,7 @@ public partial class DockEdgeStripWindow : Window
       EntryHovered?.Invoke();
     };
     // The native handle exists only from SourceInitialized onward.
-    SourceInitialized += (_, _) => NativeWindowEnumeration.SetExtendedStyleFlag(new WindowInteropHelper(this).Handle, DockWindowNonActivatingExtendedStyleFlags, true);
+    SourceInitialized += (_, _) => NativeWindowEnumeration.SetExtendedStyleFlag(new WindowInteropHelper(this).Handle, NativeWindowEnumeration.WsExNoActivate | NativeWindowEnumeration.WsExToolWindow, true);
     // Sets the initial look before the host calls Apply.
     Apply(DockEntryState.Initial);
   }
@@ -65,7 +64,7 @@ public partial class DockEdgeStripWindow : Window
       conversationName = conversationName.Substring(0, MaxVerticalChars);
     }
     ConversationNameText.Text = UiText.ToVerticalText(conversationName);
-    SummaryText.Text = state.PendingCount.ToString();
+    PendingCountText.Text = state.PendingCount.ToString();
   }
 
   private void OnMouseEnter(object sender, MouseEventArgs e)
@@ -120,7 +119,7 @@ internal sealed class DragGesture
   private System.Drawing.Point _origin;
   private bool _pressed;
 
-  public void Press(System.Windows.UIElement source)
+  public void Press(UIElement source)
   {
     _pressed = true;
     IsDragging = false;
@@ -149,7 +148,7 @@ internal sealed class DragGesture
   /// <summary>
   /// Returns true only if the threshold was crossed, so the caller can tell a click from a drag.
   /// </summary>
-  public bool Release(System.Windows.UIElement source)
+  public bool Release(UIElement source)
   {
     var wasDragging = IsDragging;
     _pressed = false;

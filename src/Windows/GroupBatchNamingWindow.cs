@@ -490,7 +490,7 @@ public sealed class GroupBatchNamingWindow : Window
     {
         try
         {
-            System.Windows.Clipboard.SetText(text);
+            Clipboard.SetText(text);
             return true;
         }
         catch (Exception ex) when (ex is ExternalException or InvalidOperationException)

@@ -155,7 +155,7 @@ public sealed class ProjectSecondaryEditWindow : Window
     /// </summary>
     private string InitialProjectName()
     {
-        return _draft.ProjectName != "未分类项目" || string.IsNullOrWhiteSpace(_context.LastProject)
+        return _draft.ProjectName != ProjectStructuredExtractor.DefaultProjectName || string.IsNullOrWhiteSpace(_context.LastProject)
             ? _draft.ProjectName
             : _context.LastProject;
     }
@@ -281,7 +281,7 @@ public sealed class ProjectSecondaryEditWindow : Window
         }
         // Rejoining with "、" rewrites the whole box in normalised form, dropping duplicates the
         // user may have typed.
-        _chipBox.Text = string.Join("、", values);
+        _chipBox.Text = string.Join(ProjectStructuredExtractor.ListSeparator, values);
     }
 
     private StackPanel BuildFooter()

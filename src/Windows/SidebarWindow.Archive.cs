@@ -247,7 +247,7 @@ public partial class SidebarWindow
         string sessionName = _controller.CurrentDisplayName;
         var items = _archives.Select(a => new ExportItem(
             "archive:" + a.Memo.Id, a.Memo.Content, a.Memo.Attachments, a.Memo.ArchivedAt, sessionName,
-            new TodoMetadata("P1", "", "", "", "", true))).ToList();
+            new TodoMetadata(TodoMetadata.DefaultPriority, "", "", "", "", true))).ToList();
         await RunExportAsync(() => _controller.ExportAndOpenMemosHtmlAsync(
             items, sessionName + " · 历史存档（HTML 过滤看板）"));
     }

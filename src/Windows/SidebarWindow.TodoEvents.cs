@@ -55,8 +55,8 @@ public partial class SidebarWindow
         Vector delta = e.GetPosition(this) - _dragStart;
         // The drag starts only after the system minimum distance on either axis, so ordinary
         // clicks do not drag.
-        if (Math.Abs(delta.Y) < System.Windows.SystemParameters.MinimumVerticalDragDistance
-            && Math.Abs(delta.X) < System.Windows.SystemParameters.MinimumHorizontalDragDistance)
+        if (Math.Abs(delta.Y) < SystemParameters.MinimumVerticalDragDistance
+            && Math.Abs(delta.X) < SystemParameters.MinimumHorizontalDragDistance)
             return;
 
         TodoItemViewModel dragged = _dragSource;
@@ -123,7 +123,7 @@ public partial class SidebarWindow
     }
 
     /// <summary>把被拖进来的图片并入备忘项。</summary>
-    private bool DropImages(System.Windows.IDataObject data, TodoItemViewModel vm)
+    private bool DropImages(IDataObject data, TodoItemViewModel vm)
     {
         try
         {

@@ -71,7 +71,7 @@ public partial class SidebarWindow
         // AddTodo takes only text, so attachments are carried over with a second update.
         if (legacy.Attachments.Count > 0)
             store.UpdateTodo(migrated.Id, legacy.Content, legacy.Attachments);
-        store.SaveMemo(scope, string.Empty, System.Array.Empty<MemoAttachment>());
+        store.SaveMemo(scope, string.Empty, Array.Empty<MemoAttachment>());
     }
 
     private TodoItemViewModel CreateViewModel(MemoTodo todo) =>
@@ -484,7 +484,7 @@ public partial class SidebarWindow
     }
 
     private static string ReadClipboardText() =>
-        System.Windows.Clipboard.ContainsText() ? System.Windows.Clipboard.GetText() : null;
+        Clipboard.ContainsText() ? Clipboard.GetText() : null;
 
     /// <summary>把识别文字追加到当前备忘：为空则直接写入，否则另起一行。</summary>
     private void AppendRecognizedText(string text)

@@ -89,8 +89,8 @@ public partial class SidebarWindow : Window
 
         TodoList.ItemsSource = _todos;
         ArchiveList.ItemsSource = _archives;
-        AboutVersionText.Text = "v" + AppVersion;
-        AboutMarkText.Text = "SM·TD";
+        AboutVersionText.Text = AppVersionInfo.DisplayVersion;
+        AboutMarkText.Text = BrandIdentity.BrandMark;
         FooterBrandText.Text = BrandIdentity.FooterText(AppVersion);
         // Corner radius is applied once here from settings; later changes must call
         // ApplyCornerRadius.
@@ -268,7 +268,7 @@ public partial class SidebarWindow : Window
 
     private void ApplyPanel()
     {
-        BoundContentPanel.Visibility = _panel == SidebarPanel.Todos ? Visibility.Visible : Visibility.Collapsed;
+        TodosModePanel.Visibility = _panel == SidebarPanel.Todos ? Visibility.Visible : Visibility.Collapsed;
         ArchiveModePanel.Visibility = _panel == SidebarPanel.Archive ? Visibility.Visible : Visibility.Collapsed;
         SettingsModePanel.Visibility = _panel == SidebarPanel.Settings ? Visibility.Visible : Visibility.Collapsed;
         DiagnosticsModePanel.Visibility = _panel == SidebarPanel.Diagnostics ? Visibility.Visible : Visibility.Collapsed;

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Drawing = System.Drawing;
-using Forms = System.Windows.Forms;
 using Media = System.Windows.Media;
 using selvanex.App.Docking;
 
@@ -87,7 +86,7 @@ public partial class TitleRegionSelectionOverlayWindow : Window
         var end = e.GetPosition(Surface);
         // Canvas positions are device-independent units; scaling gives physical pixels, e.g. a
         // 100-unit drag at 150% becomes 150 px.
-        var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(this);
+        var dpi = Media.VisualTreeHelper.GetDpi(this);
         var x = Math.Min(_start.X, end.X) * dpi.DpiScaleX;
         var y = Math.Min(_start.Y, end.Y) * dpi.DpiScaleY;
         var width = Math.Abs(end.X - _start.X) * dpi.DpiScaleX;

@@ -39,7 +39,7 @@ public sealed class TodoImageViewModel
             bitmap.Freeze();
             return bitmap;
         }
-        catch (Exception exception) when (exception is System.IO.IOException or NotSupportedException or InvalidOperationException or UriFormatException)
+        catch (Exception exception) when (exception is IOException or NotSupportedException or InvalidOperationException or UriFormatException)
         {
             // A missing or unreadable image gives no thumbnail instead of failing the whole item.
             return null;

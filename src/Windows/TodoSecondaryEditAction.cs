@@ -1,6 +1,3 @@
-using System.Windows;
-using selvanex.App.Docking;
-
 namespace selvanex.App.Windows;
 
 /// <summary>

@@ -1,13 +1,5 @@
-using System.IO.Compression;
-using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Media.Animation;
-using selvanex.App.Memos;
-using Forms = System.Windows.Forms;
-using selvanex.App.Localization;
 using selvanex.App.Docking;
+using selvanex.App.Memos;
 
 namespace selvanex.App.Windows;
 

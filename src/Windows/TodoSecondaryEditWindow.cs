@@ -86,7 +86,7 @@ public sealed class TodoSecondaryEditWindow : Window
         var dominant = TodoDraftFactory.DominantSession(sources);
         _sessionBox = EditableCombo(_knownSessions, dominant, 230,
             "备忘对象（所属会话）：可从下拉选择已有会话，或直接输入新会话名称修正出错的备忘对象");
-        _priorityBox = new ComboBox { ItemsSource = TodoMetadata.Priorities, SelectedItem = "P1", Width = 86 };
+        _priorityBox = new ComboBox { ItemsSource = TodoMetadata.Priorities, SelectedItem = TodoMetadata.DefaultPriority, Width = 86 };
         _categoryBox = EditableCombo(TodoMetadata.CategorySuggestions,
             TodoMetadata.CategorySuggestions[0], 150, "分类标签，可下拉选择或直接输入");
         _assigneeBox = Field(string.Empty, 150, "负责跟进的人，可留空");
@@ -211,7 +211,7 @@ public sealed class TodoSecondaryEditWindow : Window
             var session = MemoExportRenderer.SingleLine(source.SessionName);
             states.Add(new BatchRowState(
                 session.Length == 0 ? "未命名会话" : session,
-                "P1",
+                TodoMetadata.DefaultPriority,
                 TodoMetadata.CategorySuggestions[0],
                 string.Empty,
                 meta.Sender,
@@ -451,17 +451,17 @@ public sealed class TodoSecondaryEditWindow : Window
             identityRow.Children.Add(UiFactory.Labeled("分类", categoryBox, 36));
             card.Children.Add(identityRow);
 
-            var identityRow2 = new WrapPanel
+            var messageRow = new WrapPanel
             {
                 Orientation = Orientation.Horizontal,
                 Margin = new Thickness(0, 0, 0, 4)
             };
-            identityRow2.Children.Add(UiFactory.Labeled("发送人", senderBox, 56));
-            identityRow2.Children.Add(new Border { Width = 10 });
-            identityRow2.Children.Add(UiFactory.Labeled("消息日期", dateBox, 56));
-            identityRow2.Children.Add(new Border { Width = 10 });
-            identityRow2.Children.Add(UiFactory.Labeled("跟进人", assigneeBox, 44));
-            card.Children.Add(identityRow2);
+            messageRow.Children.Add(UiFactory.Labeled("发送人", senderBox, 56));
+            messageRow.Children.Add(new Border { Width = 10 });
+            messageRow.Children.Add(UiFactory.Labeled("消息日期", dateBox, 56));
+            messageRow.Children.Add(new Border { Width = 10 });
+            messageRow.Children.Add(UiFactory.Labeled("跟进人", assigneeBox, 44));
+            card.Children.Add(messageRow);
 
             card.Children.Add(contentBox);
 
@@ -510,7 +510,7 @@ public sealed class TodoSecondaryEditWindow : Window
 
     private void ApplyTopMetaToAllBatchRows()
     {
-        var priority = _priorityBox.SelectedItem as string ?? "P1";
+        var priority = _priorityBox.SelectedItem as string ?? TodoMetadata.DefaultPriority;
         var category = _categoryBox.Text.Trim();
         var assignee = _assigneeBox.Text.Trim();
 
@@ -589,7 +589,7 @@ public sealed class TodoSecondaryEditWindow : Window
                     ? string.Empty
                     : StructuredChatMessageExtractor.NormalizeToFullDateTime(dateText, DateTime.Now);
                 var meta = new TodoMetadata(
-                        r.PriorityBox.SelectedItem as string ?? "P1",
+                        r.PriorityBox.SelectedItem as string ?? TodoMetadata.DefaultPriority,
                         r.SenderBox.Text.Trim(),
                         normalizedDate,
                         r.AssigneeBox.Text.Trim(),
@@ -664,7 +664,7 @@ public sealed class TodoSecondaryEditWindow : Window
     {
         var dateText = _dateBox.Text.Trim();
         return new TodoMetadata(
-                _priorityBox.SelectedItem as string ?? "P1",
+                _priorityBox.SelectedItem as string ?? TodoMetadata.DefaultPriority,
                 _senderBox.Text,
                 dateText.Length == 0
                     ? string.Empty
@@ -699,7 +699,7 @@ public sealed class TodoSecondaryEditWindow : Window
         /// </summary>
         public BatchRowState Capture() => new(
             SessionBox.Text.Trim(),
-            PriorityBox.SelectedItem as string ?? "P1",
+            PriorityBox.SelectedItem as string ?? TodoMetadata.DefaultPriority,
             CategoryBox.Text.Trim(),
             AssigneeBox.Text.Trim(),
             SenderBox.Text.Trim(),
