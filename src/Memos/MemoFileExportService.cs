@@ -139,8 +139,8 @@ public sealed class MemoFileExportService
                 var index = items.FindIndex(e => string.Equals(e.TodoId, draft.TodoId, StringComparison.Ordinal));
                 var existing = index < 0 ? null : items[index];
                 var content = (draft.Content ?? string.Empty).Trim();
-                // Callers pass a null Meta (DockController.2.cs:719); the entry's own metadata then
-                // stays and only its blank sender/date are read from the text.
+                // Callers pass a null Meta (DockController.AddToFinalTodoAsync); the entry's own
+                // metadata then stays and only its blank sender/date are read from the text.
                 var meta = draft.Meta?.Normalized() ?? MemoExportRenderer.DeriveMetadata(content, existing?.ToMetadata(), now.Year);
                 var session = MemoExportRenderer.SingleLine(draft.SessionName);
                 var entry = new TodoManifestEntry(
