@@ -1,6 +1,3 @@
-using System.Security.Cryptography;
-using selvanex.App.Docking;
-
 namespace selvanex.App.Memos;
 
 /// <summary>
